@@ -84,7 +84,7 @@ namespace CybeVo
         // ====================================================================
         // Conversion
         // ====================================================================
-        private async void RunConversion()
+        private async void StartConversion()
         {
             if (running) return;
             if (ffmpeg == null) { DetectFfmpeg(); if (ffmpeg == null) { DownloadFfmpeg(0); return; } }

@@ -15,14 +15,8 @@ namespace CybeVo
 {
     public partial class MainForm : Form
     {
-        // tous les contrôles d'un panneau (profondeur)
-        private IEnumerable<Control> AllControls(Control root)
-        {
-            foreach (Control c in root.Controls) { yield return c; foreach (Control d in AllControls(c)) yield return d; }
-        }
-
         // ---------- Aperçu : extrait de 10 s encodé avec les réglages actuels ----------
-        private async void RunPreview()
+        private async void MakePreview()
         {
             if (ffmpeg == null)
             {

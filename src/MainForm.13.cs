@@ -14,7 +14,7 @@ namespace CybeVo
     public partial class MainForm
     {
         // ===== Vérifie/installe les outils de téléchargement =====
-async Task<bool> EnsureTools(bool forceUpdate = false)
+async Task<bool> EnsureToolsCore(bool forceUpdate = false)
         {
             // The finally block resets the progress bar only when no download is using it.
             try
@@ -65,7 +65,7 @@ public async void DlToolsAsync()
         }
 
         // ===== Analyse du lien (aperçu) =====
-async void AnalyzeLink(string url)
+async void StartAnalysis(string url)
         {
             // Anything that isn't an http(s) link hides the preview and forgets anaUrl, so pasting
             // the same link again triggers a fresh analysis.
@@ -105,7 +105,7 @@ async void AnalyzeLink(string url)
         }
 
         // Charge la miniature de l'aperçu (première adresse exploitable)
-async void FillFromStream(string[] urls)
+async void SetThumb(params string[] urls)
         {
             prevImg = null; prevCard.Invalidate();
             string lf=anaUrl;

@@ -242,93 +242,6 @@ namespace CybeVo
             }
         }
 
-        async void AddPaths(IEnumerable<string> paths)
-        {
-            Log(Lang.T("Ajout des éléments à la file…"), Theme.Info);
-            List<string> files = new List<string>();
-            // The folder walk runs off the UI thread. The list is only read after the await, once
-            // the task has finished.
-            await Task.Run(() =>
-            {
-                foreach (string p in paths)
-                {
-                    string full = Path.GetFullPath(p);
-                    // Folders are searched recursively, and only files accepted by IsMedia are
-                    // kept.
-                    if (Directory.Exists(full)) files.AddRange(Directory.EnumerateFiles(full, "*.*", SearchOption.AllDirectories).Where(IsMedia));
-                    else if (File.Exists(full) && IsMedia(full)) files.Add(full);
-                }
-            });
-            Log(Lang.T("Vérification des doublons…"), Theme.Info);
-            int added = 0, skipped = 0;
-            // The same path reached twice, for example from a folder and one of its files, is
-            // queued once whatever its letter case.
-            foreach (string f in files.Distinct(StringComparer.OrdinalIgnoreCase))
-            {
-                Job j = new Job { Input = f };
-                bool dup = false;
-                try
-                {
-                    // A file counts as a duplicate when its path already matches a job, ignoring
-                    // case, or when a fingerprint built from path and size is already recorded.
-                    // Any exception leaves it counted as new.
-                    dup = jobs.Any(x => string.Equals(x.Input, f, StringComparison.OrdinalIgnoreCase)
-                                     || fingerprint.Contains(x.Info != null ? Fingerprint(x.Input, x.Info.Size) : "|" + x.Input.ToLowerInvariant() + "|"))
-                          || fingerprint.Contains(Fingerprint(f, SafeSize(f)));
-                }
-                catch { }
-                // Duplicates are still queued when the skip option is off.
-                if (dup && chkNoDup.Checked) { skipped++; continue; }
-                System.Windows.Forms.ListViewItem item = new System.Windows.Forms.ListViewItem(new[] { Path.GetFileName(f), Lang.T("En attente"), "", "" });
-                j.Item = item;
-                item.Tag = j;
-                jobs.Add(j);
-                lv.Items.Add(item);
-                added++;
-                // Analysis starts only once the encoder is known. Otherwise DetectFfmpeg
-                // re-analyses every job that still has no Info.
-                if (ffmpeg != null) _ = Analyze(j);
-            }
-            // (re)lance FFmpeg + analyses si nécessaire
-            if (started == false)
-            {
-                started = true;
-                DetectFfmpeg();
-            }
-            UpdateCount();
-            if (skipped > 0) Log(skipped + " " + Lang.T("doublon(s) ignoré(s)."), Theme.Warn);
-            Log(added + " " + Lang.T("fichier(s) ajouté(s).") + "  " + jobs.Count + " " + Lang.T("au total."), Theme.Ok);
-        }
-
-        async Task Analyze(Job j)
-        {
-            // Jobs that are already analysed are not probed again, so repeated calls are harmless.
-            if (j.Info != null) return;
-            Info info = await Task.Run((() => ReadInfo(ffprobe, j.Input)));
-            if (info != null)
-            {
-                j.Info = info;
-                fingerprint.Add(Fingerprint(j.Input, info.Size));
-                // Only files with a positive duration are recorded. A null AFps is stored as an
-                // empty array.
-                if (info.Duration > 0) chain.Add(new object[] { j.Input, info.Duration, info.AFps ?? new double[0] });
-                Thumb t = FindThumb(j.Input, info);
-                j.ThumbSmall = t.Small; j.ThumbLarge = t.Large;
-                // The theme decides which of the two prepared thumbnails is shown.
-                j.Thumb = Theme.DarkThumb ? j.ThumbSmall : j.ThumbLarge;
-                j.Note = MakeNote(j.Input, info);
-            }
-            else
-            {
-                j.Note = Lang.T("Analyse impossible : ") + Path.GetFileName(j.Input);
-                // A failed probe marks the job as an error and puts the reason in the note.
-                j.Status = "Erreur";
-            }
-            // The count label is updated on the UI thread, since this continuation may run
-            // elsewhere.
-            UI((Action)UpdateCount);
-        }
-
         static Image MakeThumb(string exe, string file, double dur)
         {
             try
@@ -465,19 +378,6 @@ namespace CybeVo
                 // relance les analyses pour les fichiers ajoutés avant que FFmpeg ne soit prêt
                 foreach (Job j in jobs.Where(x => x.Info == null).ToList()) _ = Analyze(j).ContinueWith(_ => UI((Action)UpdateCount));
             }
-        }
-
-        async void DetectCapabilities()
-        {
-            string o = await RunAsync(ffmpeg, "-hide_banner -encoders");
-            HashSet<string> h = new HashSet<string>();
-            // Keeps the name that follows the type letter and the five flag columns on each
-            // listing line.
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(o, @"^\s[VAS.][\w.]{5}\s+(\S+)", System.Text.RegularExpressions.RegexOptions.Multiline)) h.Add(m.Groups[1].Value);
-            encoders = h;
-            string fo = await RunAsync(ffmpeg, "-hide_banner -filters");
-            // Keeps the filter name that follows the leading flag characters on each line.
-            filters = new HashSet<string>(new System.Text.RegularExpressions.Regex(@"(?m)^\s[TSC][a-zA-Z]?[\sA-Z.]*\s(\w+)\s").Matches(fo).Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value));
         }
     }
 }

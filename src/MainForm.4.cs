@@ -194,8 +194,7 @@ namespace CybeVo
 
         void DownloadFfmpeg(int attempt)
         {
-            string[] urls = { "https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip",
-                              "https://github.com/BtbN/FFmpeg-Builds/releases/download/latest/ffmpeg-master-latest-win64-gpl.zip" };
+            string[] urls = FfZipUrls;
             if (attempt == 0)
             {
                 if (MessageBox.Show(this, Lang.F("VidéoStudio Flux utilise FFmpeg, un moteur de conversion libre et gratuit.\n\nIl va être téléchargé (environ 100 Mo) depuis :\n{0}\n\npuis installé dans :\n{1}\n\nContinuer ?", urls[0], FfDir),
@@ -221,22 +220,20 @@ namespace CybeVo
                             if (e.Error != null) throw e.Error;
                             lblFile.Text = Lang.T("Extraction…"); lblStatus.Text = Lang.T("Extraction de FFmpeg…");
                             Application.DoEvents();
-                            if (Directory.Exists(FfDir)) Directory.Delete(FfDir, true);
-                            System.IO.Compression.ZipFile.ExtractToDirectory(zip, FfDir);
+                            Directory.CreateDirectory(FfDir);
+                            using (ZipArchive za = ZipFile.OpenRead(zip))
+                                foreach (ZipArchiveEntry en in za.Entries)
+                                {
+                                    string nm = en.Name.ToLowerInvariant();
+                                    if (nm == "ffmpeg.exe" || nm == "ffprobe.exe") en.ExtractToFile(Path.Combine(FfDir, en.Name), true);
+                                }
                             string f1 = FindExe("ffmpeg.exe"), f2 = FindExe("ffprobe.exe");
                             if (f1 != null && f2 != null)
                             {
-                                ffmpeg = f1; ffprobe = f2;
-                                string src = Path.GetDirectoryName(f1), dst = Path.GetDirectoryName(Application.ExecutablePath);
-                                foreach (string exe in new[] { "ffmpeg.exe", "ffprobe.exe", "ffplay.exe" })
-                                {
-                                    string srcExe = Path.Combine(src, exe);
-                                    if (File.Exists(srcExe)) TryCopy(srcExe, Path.Combine(dst, exe));
-                                }
                                 TryDelete(zip);
                                 Log(Lang.T("FFmpeg installé avec succès."), Theme.Ok);
                                 lblFile.Text = Lang.T("FFmpeg prêt. Déposez une vidéo pour commencer.");
-                                ClearBar(); btnDownload.Visible = false; btnStart.Enabled = true;
+                                barTotal.Value = 0; btnDownload.Visible = false; btnStart.Enabled = true; DetectFfmpeg();
                             }
                             else
                             {
@@ -341,8 +338,8 @@ namespace CybeVo
             try
             {
                 string[] res = await Task.Run(() => FetchVersionJson(ManifestUrl + "?t=" + DateTime.UtcNow.Ticks, null));  // bouton manuel : sans If-None-Match
-                Version latest;
-                string zipUrl;
+                Version latest = null;
+                string zipUrl = null;
                 if (res == null || !TryParseManifest(res[0], out latest, out zipUrl))
                 {
                     Log(Lang.T("Vérification impossible (information invalide ou réseau indisponible)."), Theme.Warn);

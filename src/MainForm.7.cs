@@ -51,16 +51,7 @@ namespace CybeVo
             tips.SetToolTip(btnDlTools, "Mettre à jour yt-dlp et Deno (à faire si un site ne marche plus)");
             btnDlGo.Click += (s, e) => QueueDownload();
             btnDlCancel.Click += (s, e) => CancelDownload();
-            btnDlTools.Click += async (s, e) =>
-            {
-                // The previous busy state is restored afterwards rather than cleared, so an update
-                // started during a download does not mark that download as idle.
-                bool was = ytBusy; ytBusy = true;
-                // A failed yt-dlp update is swallowed so the Deno update still runs.
-                try { await UpdateYtDlp(); } catch { }
-                await UpdateBinary("deno.exe", "https://github.com/denoland/deno/releases/latest/download/deno-x86_64-pc-windows-msvc.zip", "denoland/deno", true);
-                ytBusy = was; UpdateDlEnables();
-            };
+            btnDlTools.Click += (s, e) => DlToolsAsync();
             // The flow panel adds left to right, so this order leaves the main download button on
             // the far right.
             right.Controls.Add(btnDlTools); right.Controls.Add(btnDlCancel); right.Controls.Add(btnDlGo);

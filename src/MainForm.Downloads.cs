@@ -71,7 +71,7 @@ namespace CybeVo
       SetDlStatus(Lang.T("Téléchargement en cours..."), job.Title, Theme.Text);
 
       Stopwatch sw = Stopwatch.StartNew();
-      int code = await RunTool(YtDlp, job.Args, line => DlOutput(job, line), p => job.Proc = p);
+      int code = await RunTool(YtDlp, job.Args, line => OnDlLine(job, line), p => job.Proc = p);
       job.Proc = null;
       dlActive.Remove(job);
       // The form may have closed while the tool ran. In that case this returns before any control

@@ -12,6 +12,7 @@ namespace CybeVo {
         public static readonly Color Border = Color.FromArgb(58, 58, 82);
         public static readonly Color Text = Color.FromArgb(236, 236, 244);
         public static readonly Color Muted = Color.FromArgb(154, 154, 176);
+        public static readonly Color TextDim = Color.FromArgb(190, 190, 208);
         /// <summary>
         /// Accent2 and Accent are the start and end colours of the progress bar gradient.
         /// </summary>
