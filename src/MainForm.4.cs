@@ -24,7 +24,7 @@ namespace CybeVo
     public partial class MainForm : Form
     {
         // Mise à jour automatique / manuelle : dépôt public GitHub.
-        const string ManifestUrl = "https://raw.githubusercontent.com/Alrenia/VidéoStudioFlux/main/version.json";
+        static readonly string ManifestUrl = At("https://raw.githubusercontent.com/Alrenia/VidéoStudioFlux/main/version.json");
 
         static bool TestEncoder(string exe, string enc)
         {

@@ -243,7 +243,7 @@ namespace CybeVo {
 
         private async void AddPaths(IEnumerable<string> paths) {
             List<string> files = new List<string>();
-            foreach (string p in paths) {
+            foreach (string p in paths.Select(Path.GetFullPath)) {
                 try {
                     if (Directory.Exists(p))
                         files.AddRange(Directory.EnumerateFiles(p, "*.*", SearchOption.AllDirectories)
