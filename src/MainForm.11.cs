@@ -36,7 +36,7 @@ namespace CybeVo
                     wc.DownloadProgressChanged += (s, e) =>
                     {
                         double pct = e.TotalBytesToReceive > 0 ? e.BytesReceived * 100.0 / e.TotalBytesToReceive : 0;
-                        barTotal.Value = Math.Min(100, pct);
+                        barTotal.Value = Math.Min(100, pct) / 100;
                         lblFile.Text = Lang.F("Téléchargement… {0} %  —  {1} / {2} Mo", Math.Round(pct), (e.BytesReceived / 1048576.0).ToString("0.0"), (e.TotalBytesToReceive / 1048576.0).ToString("0.0"));
                     };
                     await wc.DownloadFileTaskAsync(new Uri(zipUrl + "?t=" + DateTime.UtcNow.Ticks), zip);

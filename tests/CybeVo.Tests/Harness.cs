@@ -16,15 +16,41 @@ namespace CybeVo.Tests
     {
         public static readonly string Work = Path.Combine(Path.GetTempPath(), "cybevo-tests");
 
-        public static void OnForm(Action<MainForm> body, params string[] args)
+        static Control ui;
+
+        // One UI thread for every test: Mono's Windows Forms context marshals through a control
+        // made on the first thread that creates one, so that thread must live on.
+        static void StartUi()
         {
-            Exception failure = null;
+            if (ui != null) return;
+            var ready = new ManualResetEvent(false);
             var t = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                ui = new Control();
+                ui.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            ready.WaitOne();
+        }
+
+        // Each form starts from no saved settings (closing a form saves them) unless a test keeps them.
+        public static bool KeepSettings;
+
+        public static void OnForm(Action<MainForm> body, params string[] args)
+        {
+            StartUi();
+            if (!KeepSettings) File.Delete(Path.Combine(Get<string>(typeof(MainForm), "AppData"), "settings.ini"));
+            Exception failure = null;
+            ui.Invoke(new Action(() =>
+            {
                 MainForm f = null;
                 try
                 {
+                    // The interface starts in the system's language: French here, as the tests read it.
+                    Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("fr-FR");
                     f = new MainForm(args);
                     f.Show();
                     Pump(() => f.Visible, 5000);
@@ -32,10 +58,7 @@ namespace CybeVo.Tests
                 }
                 catch (Exception ex) { failure = ex; }
                 finally { if (f != null) { Set(f, "running", false); f.Dispose(); } }
-            });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
+            }));
             if (failure != null) throw new Exception(failure.GetType().Name + ": " + failure.Message, failure);
         }
 
@@ -50,6 +73,11 @@ namespace CybeVo.Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        public static System.Collections.Generic.IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
         }
 
         static MemberInfo Member(Type t, string name)
