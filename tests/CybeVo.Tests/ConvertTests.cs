@@ -32,6 +32,13 @@ namespace CybeVo.Tests
             t.Start();
         }
 
+        // What the Windows shell stand-ins (stubs/bin) were asked to do.
+        static string Shell()
+        {
+            string log = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".cache", "cybevo-shell.log");
+            return File.Exists(log) ? File.ReadAllText(log) : "";
+        }
+
         static string Dir(string name)
         {
             string d = Path.Combine(H.Work, name);
@@ -188,6 +195,7 @@ namespace CybeVo.Tests
                 H.Call(f, "MakePreview");
                 Assert.True(H.Pump(() => C<RichTextBox>(f, "log").Text.Contains("Aperçu prêt")));
                 Assert.Equal(10, ((MediaInfo)H.Call(f, "Probe", shown)).Duration, 0);
+                Assert.True(H.Pump(() => Shell().Contains("xdg-open " + shown)));
             });
         }
 
@@ -212,6 +220,8 @@ namespace CybeVo.Tests
                 Assert.Contains("codec_name=h264", text);
                 menu.Items[1].PerformClick();
                 Assert.True(H.Pump(() => File.Exists(Path.Combine(dir, "m_miniature.jpg"))));
+                menu.Items[3].PerformClick();
+                Assert.True(H.Pump(() => Shell().Contains("explorer.exe " + dir)));
                 menu.Items[6].PerformClick();
                 Assert.Empty(Jobs(f));
             });
@@ -256,6 +266,9 @@ namespace CybeVo.Tests
                 lv.Items[0].Selected = true;
                 H.Call(f, "OnMainKeyDown", f, new KeyEventArgs(Keys.Delete));
                 Assert.Equal(new[] { b }, Jobs(f).Select(j => j.Input));
+                lv.Items[0].Selected = true;
+                H.Call(lv, "OnDoubleClick", EventArgs.Empty);
+                Assert.True(H.Pump(() => Shell().Contains("xdg-open " + b)));
                 Jobs(f)[0].Status = "Terminé";
                 Button(f, "Réinitialiser statuts").PerformClick();
                 Assert.Equal("En attente", Jobs(f)[0].Status);
@@ -268,8 +281,6 @@ namespace CybeVo.Tests
         [Fact]
         public void AfterTheBatchTheShutdownReachesOnlyTheStandIn()
         {
-            string log = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".cache", "cybevo-shell.log");
-            File.Delete(log);
             On(f =>
             {
                 Add(f, H.Media("start.mp4", H.Video));
@@ -277,8 +288,7 @@ namespace CybeVo.Tests
                 C<TextBox>(f, "txtOutDir").Text = Dir("after");
                 C<ComboBox>(f, "cbAfter").SelectedIndex = 2;
                 Convert(f);
-                Assert.True(H.Pump(() => File.Exists(log)));
-                Assert.StartsWith("shutdown /s /t 60", File.ReadAllText(log));
+                Assert.True(H.Pump(() => Shell().Contains("shutdown /s /t 60")));
                 Assert.True(C<NotifyIcon>(f, "tray").Visible);
             });
         }
