@@ -39,6 +39,19 @@ namespace CybeVo.Tests
             return File.Exists(log) ? File.ReadAllText(log) : "";
         }
 
+        // Fills Mono's file dialog with a path and confirms it.
+        static void AnswerFile(string path)
+        {
+            Answer(d =>
+            {
+                var ok = H.All(d).OfType<Button>().FirstOrDefault(b => b.Text == "Save" || b.Text == "Open");
+                if (ok == null) return false;
+                H.All(d).OfType<ComboBox>().Last(c => c.GetType() == typeof(ComboBox)).Text = path;
+                ok.PerformClick();
+                return true;
+            });
+        }
+
         static string Dir(string name)
         {
             string d = Path.Combine(H.Work, name);
@@ -130,7 +143,7 @@ namespace CybeVo.Tests
         }
 
         [Fact]
-        public void ProfileIsSavedLoadedAndDeleted()
+        public void ProfileIsSavedLoadedDeletedExportedAndImported()
         {
             On(f =>
             {
@@ -150,6 +163,16 @@ namespace CybeVo.Tests
                 Answer(d => { if (d.GetType().Name != "MessageBoxForm") return false; d.DialogResult = DialogResult.Yes; return true; });
                 H.Call(f, "DeleteMyProfile");
                 Assert.False(File.Exists(file));
+                string shared = Path.Combine(Dir("shared"), "Partagé.vfprofile");
+                AnswerFile(shared);
+                H.Call(f, "ExportProfile");
+                Assert.Contains("tbCrf=31", File.ReadAllText(shared));
+                C<Slider>(f, "tbCrf").Value = 23;
+                AnswerFile(shared);
+                H.Call(f, "ImportProfile");
+                Assert.Equal(31, C<Slider>(f, "tbCrf").Value);
+                Assert.Equal("Partagé", list.Text);
+                Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(file), "Partagé.vfprofile")));
             });
         }
 
