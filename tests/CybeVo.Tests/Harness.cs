@@ -57,7 +57,7 @@ namespace CybeVo.Tests
                     body(f);
                 }
                 catch (Exception ex) { failure = ex; }
-                finally { if (f != null) { Set(f, "running", false); f.Dispose(); } }
+                finally { if (f != null) { Set(f, "running", false); Get<NotifyIcon>(f, "tray").Dispose(); f.Dispose(); } }
             }));
             if (failure != null) throw new Exception(failure.GetType().Name + ": " + failure.Message, failure);
         }
