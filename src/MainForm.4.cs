@@ -352,7 +352,7 @@ namespace CybeVo
                     return;
                 }
                 ShowUpdateAvailable(latest);
-                await InstallUpdate(zipUrl, latest);
+                await InstallUpdate(zipUrl, latest, JS(JObj(res[0]), "notes"));
             }
             catch (Exception ex)
             {
@@ -365,9 +365,9 @@ namespace CybeVo
             }
         }
 
-        async Task InstallUpdate(string zipUrl, Version latest)
+        async Task InstallUpdate(string zipUrl, Version latest, string notes = "")
         {
-            if (MessageBox.Show(this, Lang.F("Une nouvelle version est disponible : {0}\n\nVoulez-vous la télécharger, l'installer et redémarrer le programme ?", latest),
+            if (MessageBox.Show(this, Lang.F("Une nouvelle version est disponible : {0}\n\nVoulez-vous la télécharger, l'installer et redémarrer le programme ?", latest) + (notes != "" ? "\n\n" + notes : ""),
                 Lang.T("Mise à jour disponible"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             updateBusy = true;
             btnUpdate.Enabled = false;
@@ -409,7 +409,7 @@ namespace CybeVo
                     "  # Le verrou du processus source se lève avec le processus lui-même : attendre en direct, jamais un délai mesuré.",
                     "  while ($true) { try { [void][Diagnostics.Process]::GetProcessById($sourcePid); Start-Sleep -Milliseconds 500 } catch { break } }",
                     "  if (-not (Test-Path $exe)) { throw [IO.FileNotFoundException]::new() }",
-                    "  [IO.File]::Replace($exeSrc, $exe, $null, $true)",
+                    "  [IO.File]::Replace($exeSrc, $exe, [NullString]::Value, $true)",   // $null would reach .NET as \"\" and be refused
                     "  if (-not ((Get-Process -Id $PID).Path -eq $exe)) { Start-Process -FilePath $exe }",
                     "} finally {",
                     "  Start-Sleep -Milliseconds 600",

@@ -123,7 +123,7 @@ namespace CybeVo
           if (f == null) continue;
           string vc = JS(f, "vcodec"), ac = JS(f, "acodec");
           double h = JD(f, "height"), w = JD(f, "width") > 0 ? JD(f, "width") : h;
-          if (vc != "" && vc != "none" && h > 0)
+          if (vc != "none" && h > 0)   // a height with no codec named (generic sites) is video too
             vids.Add(new double[] { Math.Min(w, h), Math.Max(w, h), w, h, est(f) });
           else if (ac != "" && ac != "none" && (vc == "" || vc == "none"))
             auds.Add(f);
@@ -252,8 +252,8 @@ namespace CybeVo
       a.Add("-P"); a.Add(Q(job.Dir));
       a.Add("--no-simulate");
       a.Add("--no-quiet");
+      a.Add("--print"); a.Add(Q("before_dl:VFN|%(playlist_index|0)s|%(playlist_count|0)s"));   // before VFI, whose title shows the item number
       a.Add("--print"); a.Add(Q("before_dl:VFI|%(resolution)s|%(fps)s|%(vcodec)s|%(acodec)s|%(filesize,filesize_approx)s|%(duration_string)s|%(title)s"));
-      a.Add("--print"); a.Add(Q("before_dl:VFN|%(playlist_index|0)s|%(playlist_count|0)s"));
       a.Add("--print"); a.Add(Q("before_dl:VFF|%(requested_formats.:.{format_id,filesize,filesize_approx,tbr})j"));
       a.Add("--print"); a.Add(Q("after_move:VFD|%(filepath)s"));
       a.Add("--progress-template"); a.Add(Q("download:VFP|%(info.format_id)s|%(progress._percent_str)s|%(progress._downloaded_bytes_str)s|%(progress._total_bytes_str)s|%(progress._total_bytes_estimate_str)s|%(progress._speed_str)s|%(progress._eta_str)s|%(progress.status)s"));
@@ -284,8 +284,9 @@ namespace CybeVo
         string f = "res" + (q > 0 ? ":" + q : "");
         string vf = (string)pgVFmt.Value;
         if (vf == "mp4") f += ",ext:mp4:m4a";
-        if (vf == "webm") { a.Add("-f"); a.Add(Q("")); a.Add("-S"); a.Add(Q(f + ",ext:webm:webm")); a.Add("--merge-output-format"); a.Add(Q("webm/mkv")); }
-        else { a.Add("-f"); a.Add(Q("")); a.Add("-S"); a.Add(Q(f)); a.Add("--merge-output-format"); a.Add(vf); a.Add("--remux-video"); a.Add(vf); }
+        // no -f: yt-dlp's default choice, sorted by -S (an empty -f "" selects nothing)
+        if (vf == "webm") { a.Add("-S"); a.Add(Q(f + ",ext:webm:webm")); a.Add("--merge-output-format"); a.Add(Q("webm/mkv")); }
+        else { a.Add("-S"); a.Add(Q(f)); a.Add("--merge-output-format"); a.Add(vf); a.Add("--remux-video"); a.Add(vf); }
         if (chkDlSubs.Checked && !chkDlCut.Checked) {
           if ((string)pgSubLang.Value == "all") { a.Add("--write-subs"); a.Add("--sub-langs"); a.Add(Q("all,-live_chat")); }
           else { a.Add("--write-subs"); a.Add("--write-auto-subs"); a.Add("--sub-langs"); a.Add(Q(Lang.Current + ".*")); }
