@@ -68,7 +68,7 @@ def make_zip(dest, members):
 
 def build_tools():
     subprocess.run(["bash", os.path.join(HERE, "setup")], check=True)   # Deno, and PowerShell for powershell.exe
-    deno = sorted(glob.glob(os.path.join(CACHE, "deno", "node_modules", "@deno", "linux-x64*", "deno")))[0]
+    deno = sorted(glob.glob(os.path.join(CACHE, "deno", "node_modules", "@deno", "linux-*", "deno")))[0]
     targets = ";".join("%s=%s" % (n, which(n)) for n in ("ffmpeg", "ffprobe", "yt-dlp")) + ";deno=" + deno
     src = open(os.path.join(HERE, "handoff.cs")).read().replace("@TARGETS@", targets)
     bdir = os.path.join(WWW, "build")
