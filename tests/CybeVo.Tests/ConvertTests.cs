@@ -52,6 +52,8 @@ namespace CybeVo.Tests
             });
         }
 
+        static long Size(Job job) { return File.Exists(job.Output) ? new FileInfo(job.Output).Length : 0; }
+
         static string Dir(string name)
         {
             string d = Path.Combine(H.Work, name);
@@ -263,14 +265,25 @@ namespace CybeVo.Tests
                 C<TextBox>(f, "txtOutDir").Text = Dir("paused");
                 H.Call(f, "StartConversion");
                 var job = Jobs(f)[0];
-                Assert.True(H.Pump(() => job.Status == "En cours" && C<List<System.Diagnostics.Process>>(f, "procs").Count > 0));
+                var procs = C<List<System.Diagnostics.Process>>(f, "procs");
+                Assert.True(H.Pump(() => job.Status == "En cours" && procs.Count > 0 && Size(job) > 0));
+                string stat = "/proc/" + procs[0].Id + "/stat";
                 C<FlatBtn>(f, "btnPause").PerformClick();
                 Assert.Equal("En pause", job.Status);
                 Assert.Contains("Reprendre", C<FlatBtn>(f, "btnPause").Text);
+                // ffmpeg is stopped (state T) and its output no longer grows.
+                Assert.True(H.Pump(() => File.ReadAllText(stat).Split(')').Last().Trim()[0] == 'T', 5000));
+                long held = Size(job);
+                H.Pump(() => false, 1500);
+                Assert.Equal(held, Size(job));
                 C<FlatBtn>(f, "btnPause").PerformClick();
                 Assert.Equal("En cours", job.Status);
+                Assert.True(H.Pump(() => Size(job) > held, 10000), "the output does not grow after resuming");
+                // Cancelled while paused: ffmpeg ends at once.
+                C<FlatBtn>(f, "btnPause").PerformClick();
                 C<FlatBtn>(f, "btnCancel").PerformClick();
-                Assert.True(H.Pump(() => !C<bool>(f, "running")));
+                Assert.True(H.Pump(() => !C<bool>(f, "running"), 5000));
+                Assert.False(File.Exists(stat));
                 Assert.Equal("Annulé", job.Status);
                 Assert.Equal("Conversion annulée.", C<Label>(f, "lblFile").Text);
                 Assert.False(File.Exists(job.Output));
