@@ -386,6 +386,8 @@ namespace CybeVo
         public static string Current = "fr";
         static Dictionary<string, string> map = new Dictionary<string, string>();
         static Dictionary<string, string> upper = new Dictionary<string, string>();
+        // Texts of the language left by the last Load, mapped to the new one, for Apply only.
+        static Dictionary<string, string> back = new Dictionary<string, string>();
 
         /// <summary>
         /// A saved code wins if supported, then the UI culture's two-letter language, otherwise
@@ -403,9 +405,28 @@ namespace CybeVo
         /// </summary>
         public static void Load(string code)
         {
+            string was = Current;
             Current = Array.IndexOf(Codes, code) >= 0 ? code : "fr";
             map.Clear();
             upper.Clear();
+            back.Clear();
+            // A window already turned into another language is not in French any more: its texts
+            // are looked up in that language's column too, so Apply turns them into the new one.
+            if (was != "fr" && was != Current)
+            {
+                try
+                {
+                    string[] fr = Column("fr"), col = Column(Current), old = Column(was);
+                    for (int i = 0; i < old.Length && i < col.Length; i++)
+                    {
+                        if (old[i].Length == 0) continue;
+                        string a = old[i].Replace("\\n", "\n"), b = (col[i].Length == 0 ? fr[i] : col[i]).Replace("\\n", "\n");
+                        back[a.ToUpperInvariant()] = b.ToUpperInvariant();
+                        back[a] = b;
+                    }
+                }
+                catch { }
+            }
             // French is index 0 and needs no map, so T returns its input unchanged.
             if (Array.IndexOf(Codes, Current) <= 0) return;
             try
@@ -460,7 +481,7 @@ namespace CybeVo
             string glyph, core = Icons.Split(s, out glyph);
             if (glyph != null && core != s) return s.Substring(0, s.Length - core.Length) + Any(core);
             string v;
-            if (map.TryGetValue(s, out v)) return v;
+            if (back.TryGetValue(s, out v) || map.TryGetValue(s, out v)) return v;
             return upper.TryGetValue(s, out v) ? v : s;
         }
 
@@ -470,24 +491,26 @@ namespace CybeVo
         /// </summary>
         public static void Apply(Control root, ToolTip tips)
         {
-            if (Current == "fr") return;
+            if (map.Count == 0 && back.Count == 0) return;
             foreach (Control c in root.Controls)
             {
                 if (c is PresetTile)
                 {
                     // For a PresetTile, Text is set from the translated Title so both stay equal.
                     PresetTile t = (PresetTile)c;
-                    t.Title = T(t.Title);
+                    t.Title = Any(t.Title);
                     t.Text = t.Title;
                 }
                 else if (!(c is TextBoxBase) && !(c is ComboBox) && !(c is NumericUpDown) && !(c is Slider) && !String.IsNullOrEmpty(c.Text))
                     c.Text = Any(c.Text);
+                if (c is ListView) foreach (ColumnHeader h in ((ListView)c).Columns) h.Text = Any(h.Text);
                 if (!String.IsNullOrEmpty(c.AccessibleName) && !(c is Slider)) c.AccessibleName = Any(c.AccessibleName);
                 if (tips != null)
                 {
                     string tip = tips.GetToolTip(c);
                     if (!String.IsNullOrEmpty(tip)) tips.SetToolTip(c, Any(tip));
                 }
+                c.Invalidate();   // texts painted by the control itself (header, preset tiles) are drawn again
                 Apply(c, tips);
             }
         }

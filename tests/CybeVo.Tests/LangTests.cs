@@ -27,18 +27,20 @@ namespace CybeVo.Tests
         }
 
         [Fact]
-        public void ChoosingDeutschInTheLanguageMenuTranslatesTheWindowAndIsKeptForTheNextStart()
+        public void ChoosingDeutschInTheLanguageMenuTranslatesTheEnglishWindowAndIsKeptForTheNextStart()
         {
             string ini = Path.Combine(H.Get<string>(typeof(MainForm), "AppData"), "settings.ini");
             string before = File.Exists(ini) ? File.ReadAllText(ini) : null;
             Directory.CreateDirectory(Path.GetDirectoryName(ini));
-            File.WriteAllText(ini, "lang=fr\n");
+            File.WriteAllText(ini, "lang=en\n");
+            H.KeepSettings = true;
             try
             {
                 H.OnForm(f =>
                 {
                     var start = H.Get<FlatBtn>(f, "btnStart");
-                    Assert.Equal("▶  CONVERTIR", start.Text);
+                    Assert.Equal("▶  CONVERT", start.Text);
+                    Assert.Equal("Normalize volume (EBU R128)", f.Controls.Find("chkNorm", true)[0].Text);
                     H.Get<FlatBtn>(f, "btnLang").PerformClick();
                     ContextMenuStrip menu = null;
                     Assert.True(H.Pump(() => (menu = ShownLangMenu()) != null, 5000), "language menu not shown");
@@ -65,6 +67,7 @@ namespace CybeVo.Tests
             }
             finally
             {
+                H.KeepSettings = false;
                 Lang.Load("fr");
                 if (before == null) File.Delete(ini); else File.WriteAllText(ini, before);
             }
