@@ -199,7 +199,7 @@ namespace CybeVo
             {
                 Color fill = active ? Ui.Mix(Theme.Panel2, Theme.Accent2, 0.28) : (hover ? Ui.Mix(Theme.Panel2, Color.White, 0.06) : Theme.Panel2);
                 using (SolidBrush b = new SolidBrush(fill)) g.FillPath(b, p);
-                if (active) using (Pen pn = new Pen(new LinearGradientBrush(rc, Theme.Accent2, Theme.Accent, 0f), Ui.S(2))) g.DrawPath(pn, p);
+                if (active) using (LinearGradientBrush gb = new LinearGradientBrush(rc, Theme.Accent2, Theme.Accent, 0f)) using (Pen pn = new Pen(gb, Ui.S(2))) g.DrawPath(pn, p);
                 else using (Pen pn = new Pen(Ui.Alpha(Color.White, hover ? 30 : 12))) g.DrawPath(pn, p);
             }
             int box = Ui.S(30);

@@ -32,7 +32,7 @@ namespace CybeVo
         {
             string exe = ffmpeg;
             HashSet<string> found = new HashSet<string>();
-            string ver = ""; int gpu = 0;
+            string ver = "", err = null; int gpu = 0;
             await Task.Run(() =>
             {
                 try
@@ -46,7 +46,7 @@ namespace CybeVo
                     ver = m.Success ? m.Groups[1].Value.Split('-')[0] : "";
                     if (ver.Length > 12) ver = ver.Substring(0, 12);
                 }
-                catch { }
+                catch (Exception ex) { err = ex.Message; }
                 string[] gpuEnc = { "h264_nvenc", "h264_qsv", "h264_amf" };
                 for (int i = 0; i < gpuEnc.Length && gpu == 0; i++)
                     if (found.Contains(gpuEnc[i]) && TestEncoder(exe, gpuEnc[i])) gpu = i + 1;
@@ -54,6 +54,7 @@ namespace CybeVo
             if (IsDisposed || exe != ffmpeg) return;
             encoders = found;
             gpuHw = gpu;
+            if (err != null) { lblFfmpeg.Text = "● " + Lang.T("FFmpeg introuvable"); lblFfmpeg.ForeColor = Theme.Err; Log(err, Theme.Err); return; }
             lblFfmpeg.Text = "● " + Lang.T("FFmpeg prêt") + " " + ver + (gpu > 0 ? "  •  GPU " + GpuLabels[gpu] : "");
             Log(gpu > 0
                 ? Lang.T("⚡ Accélération GPU détectée et testée : ") + GpuLabels[gpu]

@@ -63,7 +63,7 @@ namespace CybeVo
                     "copy /y \"" + newExe + "\" \"" + curExe + "\" >nul || (start \"\" \"" + newExe + "\" & goto fin)\r\n" +
                     "start \"\" \"" + curExe + "\"\r\n" +
                     ":fin\r\n" +
-                    "(goto) 2>nul & erase \"%~f0\"\r\n", Encoding.Default);
+                    "(goto) 2>nul & erase \"%~f0\"\r\n", Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
                 Log(Lang.T("Mise à jour téléchargée. Redémarrage de VidéoStudio Flux…"), Theme.Ok);
                 SaveSettings();
                 var psi = new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"");

@@ -79,7 +79,7 @@ async void StartAnalysis(string url)
             prevBusy = true;
             // Installing can take a while, so the link is checked again afterwards; if the user
             // typed another one, this run stops.
-            if(!ToolsReady){ prevTitle=Lang.T("Installation des outils de téléchargement…"); prevMeta=Lang.T("Première utilisation : yt-dlp et Deno sont installés une seule fois (environ 1 minute)."); prevCard.Invalidate(); if(!await EnsureTools() || url!=anaUrl){ prevBusy=false; prevCard.Invalidate(); return; } SetDlStatus(Lang.T("Prêt."), "", Theme.Text); }
+            if(!ToolsReady){ prevTitle=Lang.T("Installation des outils de téléchargement…"); prevMeta=Lang.T("Première utilisation : yt-dlp et Deno sont installés une seule fois (environ 1 minute)."); prevCard.Invalidate(); if(!await EnsureTools() || url!=anaUrl){ if(url==anaUrl){ prevBusy=false; prevCard.Invalidate(); } return; } SetDlStatus(Lang.T("Prêt."), "", Theme.Text); }
             prevTitle=Lang.T("Analyse du lien..."); prevMeta=Lang.T("Recherche du titre, de la durée et des qualités disponibles."); prevCard.Invalidate();
             Directory.CreateDirectory(DlTemp);
             // A random 8-character suffix keeps overlapping analyses from writing to the same JSON
@@ -125,7 +125,7 @@ async void SetThumb(params string[] urls)
 static async Task<Image> LoadImage(string url) {
             // The Bitmap copy lets the image outlive the MemoryStream, which Image.FromStream
             // would otherwise need kept open.
-            try { using (var wc = new System.Net.WebClient()) { wc.Headers.Add("User-Agent","Mozilla/5.0"); byte[] d = await wc.DownloadDataTaskAsync(new Uri(url)); using(var ms=new MemoryStream(d)) return new Bitmap(Image.FromStream(ms)); } } catch { return null; }
+            try { using (var wc = new System.Net.WebClient()) { wc.Headers.Add("User-Agent","Mozilla/5.0"); byte[] d = await wc.DownloadDataTaskAsync(new Uri(url)); using(var ms=new MemoryStream(d)) using(var img=Image.FromStream(ms)) return new Bitmap(img); } } catch { return null; }
         }
     }
 }

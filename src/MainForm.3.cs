@@ -113,7 +113,7 @@ namespace CybeVo
                     using (SolidBrush bb = new SolidBrush(Ui.Alpha(col, 38))) g.FillPath(bb, p);
                     using (Pen cp = new Pen(Ui.Alpha(col, 90))) g.DrawPath(cp, p);
                 }
-                g.FillEllipse(new SolidBrush(col), chip.X + Scale(8), chip.Y + ch / 2 - Scale(3), Scale(6), Scale(6));
+                using (SolidBrush db = new SolidBrush(col)) g.FillEllipse(db, chip.X + Scale(8), chip.Y + ch / 2 - Scale(3), Scale(6), Scale(6));
                 TextRenderer.DrawText(g, text, fDetail, new Rectangle(chip.X + Scale(17), chip.Y, chip.Width - Scale(19), chip.Height),
                                       Ui.Mix(col, Color.White, .25), flags | TextFormatFlags.VerticalCenter);
             }

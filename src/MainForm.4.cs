@@ -215,6 +215,7 @@ namespace CybeVo
             wc.DownloadProgressChanged += (s, e) => { barTotal.Value = e.ProgressPercentage / 100.0; lblFile.Text = Lang.T("Téléchargement de FFmpeg…"); lblStatus.Text = FormatSize(e.BytesReceived) + (e.TotalBytesToReceive > 0 ? " / " + FormatSize(e.TotalBytesToReceive) : "") + "  (" + e.ProgressPercentage + " %)"; };
             wc.DownloadFileCompleted += (s, e) =>
                     {
+                        wc.Dispose();
                         try
                         {
                             if (e.Error != null) throw e.Error;
@@ -295,7 +296,7 @@ namespace CybeVo
                 autoTimer.Interval = 600000 + autoRandom.Next(60000);   // ~10 min
             }
             catch { autoTimer.Interval = 540000 + autoRandom.Next(60000); }   // ~9 min si le serveur n'a pas répondu
-            if (!AutoCheckPaused) autoTimer.Start();
+            autoTimer.Start();
         }
 
         static string[] FetchVersionJson(string url, string etag)
@@ -423,6 +424,7 @@ namespace CybeVo
                 psi.CreateNoWindow = true;
                 Process ps = Process.Start(psi);            // d'abord le successeur…
                 if (ps == null || ps.HasExited) throw new Win32Exception(1016);
+                ps.Dispose(); TryDelete(zip);
                 Log(Lang.T("Mise à jour prête : redémarrage…"), Theme.Ok);
                 await Task.Delay(600);
                 Close();                                    // …puis sortie du processus source

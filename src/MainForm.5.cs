@@ -324,7 +324,7 @@ namespace CybeVo
             FlatBtn copy = new FlatBtn(Lang.T("Copier"), Theme.Panel2); copy.Click += delegate { try { Clipboard.SetText(text); } catch { } };
             bottom.Controls.Add(ok); bottom.Controls.Add(copy);
             f.Controls.Add(tb); f.Controls.Add(bottom);
-            f.ShowDialog(this);
+            using (f) using (tb.Font) f.ShowDialog(this);
         }
 
         private void ShowAbout()

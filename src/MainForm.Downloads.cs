@@ -61,6 +61,7 @@ namespace CybeVo
       {
         SetCard(job, "✖ " + ex.Message, Theme.Err);
         job.Status = "Erreur";
+        job.Failed = true;
         dlActive.Remove(job);
         NextDownload();
         return;
