@@ -84,7 +84,7 @@ namespace CybeVo
             TextRenderer.DrawText(g, txt, Font, new Rectangle(Ui.S(9), 0, Width - bw - Ui.S(10), Height),
                 Enabled ? Theme.Text : Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
             // flèche chevron
-            TextRenderer.DrawText(g, "\uE70D", Icons.Get(Font.Size - 1.5f), new Rectangle(Width - bw - Ui.S(4), 0, bw, Height),
+            TextRenderer.DrawText(g, Icons.Chevron, Icons.Get(Font.Size - 1.5f), new Rectangle(Width - bw - Ui.S(4), 0, bw, Height),
                 Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
 
@@ -151,7 +151,7 @@ namespace CybeVo
             int cy = rc.Y + rc.Height / 2 - Ui.S(40);
             var ib = new Rectangle(rc.X + (rc.Width - box) / 2, cy - box / 2, box, box);
             using (LinearGradientBrush b = new LinearGradientBrush(ib, Theme.Accent2, Theme.Accent, 45f)) g.FillEllipse(b, ib);
-            TextRenderer.DrawText(g, "\uE898", Icons.Get(26f), ib, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, Icons.Upload, Icons.Get(26f), ib, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             // The fonts are created and disposed on every paint.
             using (Font f = new Font("Segoe UI Semibold", 15f))
             using (Font f2 = new Font("Segoe UI", 10f))

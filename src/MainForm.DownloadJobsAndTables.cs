@@ -394,9 +394,9 @@ namespace CybeVo {
         private static readonly double[] SpeedVals = { 0.25, 0.5, 0.75, 1, 1.25, 1.5, 2, 3, 4 };
 
         private static readonly string[] PresetGlyphs = {
-            "\uE713", "\uE734", "\uE73F", "\uE768", "\uE7F4", "\uE8EA", "\uE8BD", "\uE8F2",
-            "\uE8EA", "\uE8EA", "\uE774", "\uE91B", "\uE70F", "\uE945", "\uEC4F", "\uE8D6",
-            "\uEC4F", "\uE715", "\uE7F4", "\uE7FC", "\uE7B8", "\uE8B2"
+            Icons.Settings, Icons.Star, Icons.Compress, Icons.Play, Icons.Tv, Icons.Phone, Icons.Message, Icons.Chat,
+            Icons.Phone, Icons.Phone, Icons.Globe, Icons.Photo, Icons.Edit, Icons.Bolt, Icons.Music, Icons.Audio,
+            Icons.Music, Icons.Mail, Icons.Tv, Icons.Game, Icons.Archive, Icons.Film
         };
 
         private static readonly string[] PresetShort = {

@@ -42,10 +42,10 @@ namespace CybeVo
             var right = new FlowLayoutPanel {
                 AutoSize = true, WrapContents = false, BackColor = Theme.Panel,
                 Margin = new Padding(16, 4, 0, 0), Anchor = AnchorStyles.Right };
-            btnDlGo = new FlatBtn(Lang.T("TÉLÉCHARGER"), Theme.Accent) { Glyph = "\uE896", Font = new Font("Segoe UI Semibold", 11.5f),
+            btnDlGo = new FlatBtn(Lang.T("TÉLÉCHARGER"), Theme.Accent) { Glyph = Icons.Download, Font = new Font("Segoe UI Semibold", 11.5f),
                 Padding = new Padding(26, 12, 26, 12) };
-            btnDlCancel = new FlatBtn("Annuler", Theme.Panel2) { Glyph = "\uE71A", Padding = new Padding(16, 12, 16, 12), Enabled = false };
-            btnDlTools = new FlatBtn("Mettre à jour les outils", Theme.Panel2) { Glyph = "\uE72C", Padding = new Padding(16, 12, 16, 12) };
+            btnDlCancel = new FlatBtn("Annuler", Theme.Panel2) { Glyph = Icons.Stop, Padding = new Padding(16, 12, 16, 12), Enabled = false };
+            btnDlTools = new FlatBtn("Mettre à jour les outils", Theme.Panel2) { Glyph = Icons.Refresh, Padding = new Padding(16, 12, 16, 12) };
             tips.SetToolTip(btnDlGo, "Télécharger la vidéo (ou l'ajouter à la file si un téléchargement est en cours)");
             tips.SetToolTip(btnDlCancel, "Arrêter le téléchargement en cours");
             tips.SetToolTip(btnDlTools, "Mettre à jour yt-dlp et Deno (à faire si un site ne marche plus)");
@@ -76,7 +76,7 @@ namespace CybeVo
                 BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 12f),
                 Anchor = AnchorStyles.Left | AnchorStyles.Right, Margin = new Padding(0, 4, 8, 0) };
             txtUrl.AccessibleName = "Adresse de la vidéo";
-            var btnPaste = new FlatBtn("Coller", Theme.Accent2) { Glyph = "\uE7C3", Padding = new Padding(16, 8, 16, 8),
+            var btnPaste = new FlatBtn("Coller", Theme.Accent2) { Glyph = Icons.Page, Padding = new Padding(16, 8, 16, 8),
                 Margin = new Padding(0) };
             tips.SetToolTip(btnPaste, "Coller le lien copié (Ctrl+V)");
             btnPaste.Click += (s, e) =>
@@ -222,7 +222,7 @@ namespace CybeVo
             dirRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             txtDlDir = Txt("txtDlDir", DefaultDlDir());
             txtDlDir.Anchor = AnchorStyles.Left | AnchorStyles.Right;
-            var btnDlBrowse = new FlatBtn("Changer…", Theme.Panel2) { Glyph = "\uE8B7",
+            var btnDlBrowse = new FlatBtn("Changer…", Theme.Panel2) { Glyph = Icons.Folder,
                 Margin = new Padding(6, 0, 0, 0) };
             var btnDlOpen = new FlatBtn("Ouvrir", Theme.Panel2) { Margin = new Padding(6, 0, 0, 0) };
             tips.SetToolTip(btnDlOpen, "Ouvrir le dossier des téléchargements");
@@ -248,7 +248,7 @@ namespace CybeVo
             var listHdr = new Panel { Dock = DockStyle.Top, Height = 30, BackColor = Theme.Bg };
             var lblHist = new Label { Text = Lang.T("TÉLÉCHARGEMENTS"), AutoSize = true, ForeColor = Theme.Muted,
                 Font = new Font("Segoe UI Semibold", 8.5f), Location = new Point(2, 8) };
-            btnDlLog = new FlatBtn("", Theme.Panel2) { Glyph = "\uE7C3", Padding = new Padding(8, 4, 8, 4),
+            btnDlLog = new FlatBtn("", Theme.Panel2) { Glyph = Icons.Page, Padding = new Padding(8, 4, 8, 4),
                 Dock = DockStyle.Right };
             btnDlLog.AccessibleName = "Journal";
             tips.SetToolTip(btnDlLog, "Afficher ou masquer le journal technique");
@@ -400,7 +400,7 @@ namespace CybeVo
                     using (SolidBrush bg = new SolidBrush(Theme.Bg)) g.FillPath(bg, pi);
                     // Without a thumbnail, one glyph shows while the preview is loading and
                     // another when idle.
-                    TextRenderer.DrawText(g, prevBusy ? "\uE895" : "\uE714", Icons.Get(18f), ar, Theme.Muted,
+                    TextRenderer.DrawText(g, prevBusy ? Icons.Sync : Icons.Video, Icons.Get(18f), ar, Theme.Muted,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
             }

@@ -71,7 +71,7 @@ namespace CybeVo
                         bool audio = j.Info != null && !j.Info.HasVideo;
                         using (LinearGradientBrush gb = new LinearGradientBrush(thumbR, Ui.Mix(Theme.Panel2, Theme.Accent2, 0.35), Ui.Mix(Theme.Panel2, Theme.Accent, 0.25), 45f))
                             g.FillPath(gb, tp);
-                        TextRenderer.DrawText(g, audio ? "\uEC4F" : "\uE714", Icons.Get(14), thumbR, Ui.Alpha(Color.White, 200), TextFormatFlags.Default | TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                        TextRenderer.DrawText(g, audio ? Icons.Music : Icons.Video, Icons.Get(14), thumbR, Ui.Alpha(Color.White, 200), TextFormatFlags.Default | TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     }
                     // cerne de contour
                     using (Pen cp = new Pen(Ui.Alpha(Color.White, 25))) g.DrawPath(cp, tp);

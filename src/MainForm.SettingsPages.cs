@@ -293,10 +293,10 @@ namespace CybeVo
             // Index 0 never loads a profile; only entries from index 1 on call LoadMyProfile.
             cbMyProfiles.SelectedIndexChanged += (s, e) => { if (cbMyProfiles.SelectedIndex > 0) LoadMyProfile(cbMyProfiles.Text); };
             var mp = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Theme.Panel, Margin = new Padding(0, 2, 0, 2), WrapContents = true };
-            var mSave = new FlatBtn("Enregistrer…", Theme.Panel2) { Glyph = "\uE74E", Margin = new Padding(2, 2, 6, 2) };
-            var mDel = new FlatBtn("Supprimer", Theme.Panel2) { Glyph = "\uE74D", Margin = new Padding(2, 2, 6, 2) };
-            var mImp = new FlatBtn("Importer…", Theme.Panel2) { Glyph = "\uE898", Margin = new Padding(2, 2, 6, 2) };
-            var mExp = new FlatBtn("Exporter…", Theme.Panel2) { Glyph = "\uE896", Margin = new Padding(2, 2, 6, 2) };
+            var mSave = new FlatBtn("Enregistrer…", Theme.Panel2) { Glyph = Icons.Save, Margin = new Padding(2, 2, 6, 2) };
+            var mDel = new FlatBtn("Supprimer", Theme.Panel2) { Glyph = Icons.Trash, Margin = new Padding(2, 2, 6, 2) };
+            var mImp = new FlatBtn("Importer…", Theme.Panel2) { Glyph = Icons.Upload, Margin = new Padding(2, 2, 6, 2) };
+            var mExp = new FlatBtn("Exporter…", Theme.Panel2) { Glyph = Icons.Download, Margin = new Padding(2, 2, 6, 2) };
             mSave.Click += (s, e) => SaveMyProfile();
             mDel.Click += (s, e) => DeleteMyProfile();
             mImp.Click += (s, e) => ImportProfile();
@@ -469,7 +469,7 @@ namespace CybeVo
             Full(t, Hint("HDR → SDR rend les vidéos HDR (iPhone, 4K HDR) lisibles avec des couleurs correctes sur les écrans normaux."));
 
             Section(t, "Aperçu");
-            var pv = new FlatBtn("Générer un aperçu de 10 s", Theme.Panel2) { Glyph = "\uE7B3", Anchor = AnchorStyles.Left };
+            var pv = new FlatBtn("Générer un aperçu de 10 s", Theme.Panel2) { Glyph = Icons.Eye, Anchor = AnchorStyles.Left };
             pv.Click += (s, e) => MakePreview();
             Full(t, pv);
             // Full overwrites Anchor with Top|Left|Right, so the left-only anchor is set again to

@@ -66,7 +66,7 @@ namespace CybeVo
             // With RightToLeft flow, the first control added (About) sits at the far right, and
             // lblFfmpeg ends up leftmost.
             FlowLayoutPanel headerButtons = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 20, 14, 0), BackColor = Theme.Panel };
-            FlatBtn btnAbout = new FlatBtn("À propos", Theme.Panel2) { Glyph = "\uE946" };
+            FlatBtn btnAbout = new FlatBtn("À propos", Theme.Panel2) { Glyph = Icons.Info };
             tips.SetToolTip(btnAbout, "Version, moteur FFmpeg et informations");
             btnAbout.Click += (s, e) => ShowAbout();
             btnDownload = new FlatBtn("⬇ " + Lang.T("Télécharger FFmpeg"), Theme.Accent);
@@ -76,7 +76,7 @@ namespace CybeVo
             btnUpdate = new FlatBtn("⟳ " + Lang.T("Mise à jour"), Theme.Panel2);
             btnUpdate.Click += (s, e) => CheckUpdates();
             tips.SetToolTip(btnUpdate, "Vérifier et installer la dernière version de VidéoStudio Flux");
-            btnLang = new FlatBtn(Lang.Current.ToUpperInvariant(), Theme.Panel2) { Glyph = "\uE774" };
+            btnLang = new FlatBtn(Lang.Current.ToUpperInvariant(), Theme.Panel2) { Glyph = Icons.Globe };
             btnLang.AccessibleName = "Langue";
             btnLang.Click += (s, e) => ShowLangMenu(btnLang);
             tips.SetToolTip(btnLang, "Langue de l'interface");
@@ -135,11 +135,11 @@ namespace CybeVo
             FlowLayoutPanel toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Theme.Bg, Padding = new Padding(0, 0, 0, 6), WrapContents = true };
             FlatBtn btnAddFiles = new FlatBtn("＋ " + Lang.T("Ajouter des fichiers"), Theme.Accent2);
             FlatBtn btnAddFolder = new FlatBtn("📁 " + Lang.T("Ajouter un dossier"), Theme.Panel2);
-            FlatBtn btnRemove = new FlatBtn("Retirer", Theme.Panel2) { Glyph = "\uE711" };
-            FlatBtn btnClear = new FlatBtn("Vider la liste", Theme.Panel2) { Glyph = "\uE74D" };
-            FlatBtn btnReset = new FlatBtn("", Theme.Panel2) { Glyph = "\uE777", Padding = new Padding(10, 6, 10, 6) };
-            FlatBtn btnCommand = new FlatBtn("", Theme.Panel2) { Glyph = "\uE943", Padding = new Padding(10, 6, 10, 6) };
-            btnJournal = new FlatBtn("", Theme.Panel2) { Glyph = "\uE7C3", Padding = new Padding(10, 6, 10, 6) };
+            FlatBtn btnRemove = new FlatBtn("Retirer", Theme.Panel2) { Glyph = Icons.Remove };
+            FlatBtn btnClear = new FlatBtn("Vider la liste", Theme.Panel2) { Glyph = Icons.Trash };
+            FlatBtn btnReset = new FlatBtn("", Theme.Panel2) { Glyph = Icons.Reset, Padding = new Padding(10, 6, 10, 6) };
+            FlatBtn btnCommand = new FlatBtn("", Theme.Panel2) { Glyph = Icons.Code, Padding = new Padding(10, 6, 10, 6) };
+            btnJournal = new FlatBtn("", Theme.Panel2) { Glyph = Icons.Page, Padding = new Padding(10, 6, 10, 6) };
             btnReset.AccessibleName = "Réinitialiser statuts";
             btnCommand.AccessibleName = "Voir la commande";
             btnJournal.AccessibleName = "Journal";
@@ -278,7 +278,7 @@ namespace CybeVo
             settingsHost = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Panel, Padding = new Padding(10, 8, 4, 6) };
 
             string[] tabNames = { "Format", "Vidéo", "Filtres", "Audio", "Édition", "Sortie" };
-            string[] tabGlyphs = { "\uE8B2", "\uE714", "\uE71C", "\uE8D6", "\uE70F", "\uE8B7" };
+            string[] tabGlyphs = { Icons.Film, Icons.Video, Icons.Filter, Icons.Audio, Icons.Edit, Icons.Folder };
             for (int t = 0; t < tabNames.Length; t++)
             {
                 // The lambda needs its own copy of the loop index. Otherwise every tab would

@@ -295,7 +295,7 @@ namespace CybeVo
                 else using (SolidBrush b = new SolidBrush(Theme.Bg)) g.FillPath(b, tp);
             }
             if (Thumb == null)
-                TextRenderer.DrawText(g, "\uE896", Icons.Get(14f), thumb, Theme.Muted,
+                TextRenderer.DrawText(g, Icons.Download, Icons.Get(14f), thumb, Theme.Muted,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
             int tx = thumb.Right + Ui.S(12), w = Width - tx - Ui.S(12);
@@ -382,7 +382,7 @@ namespace CybeVo
             }
             if (bold == null) bold = new Font("Segoe UI Semibold", 8.5f);
             int x = r.X + Ui.S(14), y = r.Y + Ui.S(10);
-            TextRenderer.DrawText(g, "\uE73E", Icons.Get(9f), new Point(x, y + Ui.S(2)), Theme.Accent, TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, Icons.Check, Icons.Get(9f), new Point(x, y + Ui.S(2)), Theme.Accent, TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, Lang.T("Résumé de la sortie").ToUpperInvariant(), bold,
                 new Point(x + Ui.S(18), y), Theme.Accent, TextFormatFlags.NoPrefix);
             y += Ui.S(22);
