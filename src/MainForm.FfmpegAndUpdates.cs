@@ -277,7 +277,7 @@ namespace CybeVo
             autoTimer.Stop();
             if (AutoCheckPaused)            // téléchargement/encodage/MAJ en cours : prochain essai dans 11 min
             {
-                autoTimer.Interval = 660000 + autoRandom.Next(60000);
+                autoTimer.Interval = 660000 + autoRandom.Next(AutoCheckJitterMs);
                 autoTimer.Start();
                 return;
             }
@@ -293,9 +293,9 @@ namespace CybeVo
                     if (ok && latest > CurrentVersion) ShowUpdateAvailable(latest);
                     else if (ok) ShowUpToDate();
                 }
-                autoTimer.Interval = 600000 + autoRandom.Next(60000);   // ~10 min
+                autoTimer.Interval = AutoCheckEveryMs + autoRandom.Next(AutoCheckJitterMs);   // ~10 min
             }
-            catch { autoTimer.Interval = 540000 + autoRandom.Next(60000); }   // ~9 min si le serveur n'a pas répondu
+            catch { autoTimer.Interval = 540000 + autoRandom.Next(AutoCheckJitterMs); }   // ~9 min si le serveur n'a pas répondu
             autoTimer.Start();
         }
 
