@@ -758,9 +758,9 @@ namespace CybeVo
                 int crf = tbCrf.Value;
                 string preset = EncPresets[cbEncPreset.SelectedIndex];
                 int sel = cbEncPreset.SelectedIndex;
-                int mode = cbQualMode.SelectedIndex;
+                int qualMode = cbQualMode.SelectedIndex;
                 double kbps = (double)nudBitrate.Value;
-                if (mode == 2)
+                if (qualMode == 2)
                 {
                     if (expected <= 0)
                     {
@@ -769,11 +769,11 @@ namespace CybeVo
                     }
                     // A dual track reserves 640 kbps, because the copied original track's bitrate
                     // is not known.
-                    double ca2 = ac == "none" ? 0 : AudioKbps(ac) + (dualAudio ? 640 : 0);
+                    double audioKbps = ac == "none" ? 0 : AudioKbps(ac) + (dualAudio ? 640 : 0);
                     // MB × 8192 gives kilobits, with 3% kept for container overhead, and the audio
                     // bitrate is subtracted. For example, 700 MB over 1400 s gives 5562368/1400 ≈
                     // 3973, minus 128 gives about 3845 kbps.
-                    kbps = (double)nudTargetMb.Value * 8192 * 0.97 / expected - ca2;
+                    kbps = (double)nudTargetMb.Value * 8192 * 0.97 / expected - audioKbps;
                     if (kbps < 50)
                     {
                         err = Lang.T("Taille cible trop petite pour cette durée.");
@@ -781,10 +781,10 @@ namespace CybeVo
                     }
                     // A target size then behaves like an average-bitrate encode, which makes it
                     // eligible for two passes.
-                    mode = 1;
+                    qualMode = 1;
                 }
                 bool tenBit = cbBitDepth.SelectedIndex == 1;
-                dualPass = chkTwoPass.Checked && mode == 1 && !previewAt.HasValue
+                dualPass = chkTwoPass.Checked && qualMode == 1 && !previewAt.HasValue
                     && Array.IndexOf(new[] { "libx264", "libx265", "libvpx-vp9", "libvpx", "libaom-av1", "mpeg4", "mpeg2video", "libtheora" }, venc) >= 0;
                 string bits = ((int)kbps) + "k";
                 string tune = TuneKeys[Math.Max(0, cbTune.SelectedIndex)];
@@ -797,7 +797,7 @@ namespace CybeVo
                     args.Append("-preset " + preset + " ");
                     // The maxrate is 1.5× and the buffer 2× the average. For example, 2000k gives
                     // -maxrate 3000k and -bufsize 4000k.
-                    args.Append(mode == 0 ? "-crf " + crf + " " : "-b:v " + bits + " -maxrate " + (int)(kbps * 1.5) + "k -bufsize " + (int)(kbps * 2) + "k ");
+                    args.Append(qualMode == 0 ? "-crf " + crf + " " : "-b:v " + bits + " -maxrate " + (int)(kbps * 1.5) + "k -bufsize " + (int)(kbps * 2) + "k ");
                     if (tune != "")
                     {
                         args.Append("-tune " + tune + " ");
@@ -810,7 +810,7 @@ namespace CybeVo
                 else if (venc == "libx265")
                 {
                     args.Append("-preset " + preset + " ");
-                    args.Append(mode == 0 ? "-crf " + crf + " " : "-b:v " + bits + " -maxrate " + (int)(kbps * 1.5) + "k -bufsize " + (int)(kbps * 2) + "k ");
+                    args.Append(qualMode == 0 ? "-crf " + crf + " " : "-b:v " + bits + " -maxrate " + (int)(kbps * 1.5) + "k -bufsize " + (int)(kbps * 2) + "k ");
                     if (tune != "")
                     {
                         if (tune != "animation" && tune != "fastdecode" && tune != "zerolatency" && tune != "grain")
@@ -834,7 +834,7 @@ namespace CybeVo
                 {
                     // libvpx requires a bitrate cap with CRF and a CRF of 4–63. For VP9, -b:v 0
                     // means pure constant quality.
-                    args.Append(mode == 0 ? "-crf " + (venc == "libvpx" ? Math.Max(4, Math.Min(63, crf)) : crf) + " -b:v " + (venc == "libvpx" ? "10M" : "0") + " " : "-b:v " + bits + " ");
+                    args.Append(qualMode == 0 ? "-crf " + (venc == "libvpx" ? Math.Max(4, Math.Min(63, crf)) : crf) + " -b:v " + (venc == "libvpx" ? "10M" : "0") + " " : "-b:v " + bits + " ");
                     if (venc == "libvpx-vp9")
                     {
                         args.Append("-row-mt 1 -tile-columns 2 -tile-rows 1 ");
@@ -851,7 +851,7 @@ namespace CybeVo
                 {
                     // The AV1 CRF is offset by 8 from the shared scale and capped at 63, so 23
                     // becomes 31.
-                    args.Append(mode == 0 ? "-crf " + Math.Min(63, crf + 8) + " " : "-b:v " + bits + " ");
+                    args.Append(qualMode == 0 ? "-crf " + Math.Min(63, crf + 8) + " " : "-b:v " + bits + " ");
                     args.Append("-preset " + Math.Max(2, 12 - sel) + " ");
                     if (tune == "grain")
                     {
@@ -860,7 +860,7 @@ namespace CybeVo
                 }
                 else if (venc == "libaom-av1")
                 {
-                    args.Append(mode == 0 ? "-crf " + Math.Min(63, crf + 8) + " -b:v 0 " : "-b:v " + bits + " ");
+                    args.Append(qualMode == 0 ? "-crf " + Math.Min(63, crf + 8) + " -b:v 0 " : "-b:v " + bits + " ");
                     args.Append("-cpu-used " + Math.Max(3, Math.Min(8, 10 - sel)) + " -row-mt 1 -tiles 2x2 ");
                     if (dualPass)
                     {
@@ -872,8 +872,8 @@ namespace CybeVo
                     // NVENC presets p1–p7 follow the preset choice minus one, clamped to that
                     // range.
                     args.Append("-preset p" + Math.Max(1, Math.Min(7, sel - 1)) + " ");
-                    args.Append(mode == 0 ? "-rc vbr -cq " + crf + " -b:v 0 " : "-b:v " + bits + " ");
-                    if (chkTwoPass.Checked && mode == 1)
+                    args.Append(qualMode == 0 ? "-rc vbr -cq " + crf + " -b:v 0 " : "-b:v " + bits + " ");
+                    if (chkTwoPass.Checked && qualMode == 1)
                     {
                         args.Append("-multipass fullres ");
                     }
@@ -885,12 +885,12 @@ namespace CybeVo
                 else if (venc.EndsWith("_qsv"))
                 {
                     args.Append("-preset " + (sel <= 2 ? "veryfast" : sel <= 4 ? "fast" : sel == 5 ? "medium" : "slow") + " ");
-                    args.Append(mode == 0 ? "-global_quality " + crf + " " : "-b:v " + bits + " ");
+                    args.Append(qualMode == 0 ? "-global_quality " + crf + " " : "-b:v " + bits + " ");
                 }
                 else if (venc.EndsWith("_amf"))
                 {
                     args.Append("-quality " + (sel <= 3 ? "speed" : sel <= 5 ? "balanced" : "quality") + " ");
-                    args.Append(mode == 0 ? "-rc cqp -qp_i " + crf + " -qp_p " + crf + " " : "-b:v " + bits + " ");
+                    args.Append(qualMode == 0 ? "-rc cqp -qp_i " + crf + " -qp_p " + crf + " " : "-b:v " + bits + " ");
                 }
                 else if (venc == "prores_ks")
                 {
@@ -908,11 +908,11 @@ namespace CybeVo
                     {
                         // Theora quality runs from 0 to 10, with higher meaning better. For
                         // example, crf 23 gives 7.
-                        args.Append(mode == 0 ? "-q:v " + Math.Max(0, Math.Min(10, (51 - crf) / 4)) + " " : "-b:v " + bits + " ");
+                        args.Append(qualMode == 0 ? "-q:v " + Math.Max(0, Math.Min(10, (51 - crf) / 4)) + " " : "-b:v " + bits + " ");
                     }
                     else
                     {
-                        args.Append(mode == 0 ? "-q:v " + q + " " : "-b:v " + bits + " ");
+                        args.Append(qualMode == 0 ? "-q:v " + q + " " : "-b:v " + bits + " ");
                     }
                     if (venc == "mpeg4" && ct.Ext == "avi")
                     {
@@ -1023,7 +1023,7 @@ namespace CybeVo
             {
                 // With a dual track, codec, bitrate, rate and channels are set for output audio
                 // stream 0 only. The second track stays a plain copy.
-                string dpRef = dualAudio ? ":a:0" : ":a";
+                string audioSpec = dualAudio ? ":a:0" : ":a";
                 if (ac == "none")
                 {
                     args.Append("-an ");
@@ -1039,12 +1039,12 @@ namespace CybeVo
                 else
                 {
                     string ae = AudioEncoder(ac);
-                    args.Append("-c" + dpRef + " " + ae + " ");
+                    args.Append("-c" + audioSpec + " " + ae + " ");
                     bool lossless = ae == "flac" || ae.StartsWith("pcm");
                     if (!lossless)
                     {
                         string br = cbABitrate.SelectedIndex > 0 ? ABitrates[cbABitrate.SelectedIndex] : (AudioKbps(ac) + "k");
-                        args.Append("-b" + dpRef + " " + br + " ");
+                        args.Append("-b" + audioSpec + " " + br + " ");
                     }
                     string ar = cbARate.SelectedIndex > 0 ? ARates[cbARate.SelectedIndex] : null;
                     // Opus supports only 48 kHz output among the offered rates, so any other
@@ -1068,24 +1068,24 @@ namespace CybeVo
                     }
                     if (ar != null)
                     {
-                        args.Append("-ar" + dpRef + " " + ar + " ");
+                        args.Append("-ar" + audioSpec + " " + ar + " ");
                     }
                     int ach = cbAChannels.SelectedIndex;
                     if (ach == 1)
                     {
-                        args.Append("-ac" + dpRef + " 1 ");
+                        args.Append("-ac" + audioSpec + " 1 ");
                     }
                     else if (ach == 2 || (ach == 0 && (ae == "libmp3lame" || ae == "mp2" || ae == "wmav2" || ct.Ext == "3gp")))
                     {
-                        args.Append("-ac" + dpRef + " 2 ");
+                        args.Append("-ac" + audioSpec + " 2 ");
                     }
                     else if (ach == 3)
                     {
-                        args.Append("-ac" + dpRef + " 6 ");
+                        args.Append("-ac" + audioSpec + " 6 ");
                     }
                     else if (ach == 4)
                     {
-                        args.Append("-ac" + dpRef + " 8 ");
+                        args.Append("-ac" + audioSpec + " 8 ");
                     }
                     var af = new System.Collections.Generic.List<string>();
                     if (chkAlignAV.Checked)

@@ -127,10 +127,10 @@ namespace CybeVo
             running = false; paused = false;
             SetRunningUi(false);
             barFile.Value = cancelAll ? 0 : 1; barTotal.Value = cancelAll ? 0 : 1;
-            string summary = Lang.F("{0} réussi(s)", stOk) + (stFail > 0 ? ", " + Lang.F("{0} échec(s)", stFail) : "") + (stSkip > 0 ? ", " + Lang.F("{0} ignoré(s)", stSkip) : "") + " — " + FormatTime(sw.Elapsed.TotalSeconds);
+            string batchSummary = Lang.F("{0} réussi(s)", stOk) + (stFail > 0 ? ", " + Lang.F("{0} échec(s)", stFail) : "") + (stSkip > 0 ? ", " + Lang.F("{0} ignoré(s)", stSkip) : "") + " — " + FormatTime(sw.Elapsed.TotalSeconds);
             lblFile.Text = Lang.T(cancelAll ? "Conversion annulée." : "Conversion terminée !");
-            lblStatus.Text = summary + (stOut > 0 ? "   •   " + FormatSize(stIn) + " → " + FormatSize(stOut) : "");
-            Log("─── " + summary + " ───", stFail > 0 ? Theme.Warn : Theme.Ok);
+            lblStatus.Text = batchSummary + (stOut > 0 ? "   •   " + FormatSize(stIn) + " → " + FormatSize(stOut) : "");
+            Log("─── " + batchSummary + " ───", stFail > 0 ? Theme.Warn : Theme.Ok);
             Text = Lang.T("VidéoStudio Flux — Téléchargeur & convertisseur vidéo");
             if (cancelAll) return;
             AfterConversionBatch();
@@ -141,7 +141,7 @@ namespace CybeVo
             if (chkNotify.Checked)
             {
                 tray.Visible = true;
-                tray.ShowBalloonTip(5000, "VidéoStudio Flux — " + Lang.T("Conversion terminée !"), summary, stFail > 0 ? ToolTipIcon.Warning : ToolTipIcon.Info);
+                tray.ShowBalloonTip(5000, "VidéoStudio Flux — " + Lang.T("Conversion terminée !"), batchSummary, stFail > 0 ? ToolTipIcon.Warning : ToolTipIcon.Info);
             }
             switch (cbAfter.SelectedIndex)
             {
@@ -162,12 +162,12 @@ namespace CybeVo
                 job.Crop = await Task.Run(() => DetectCrop(job));
                 if (job.Crop != null) { var wh = job.Crop.Split(':'); if (wh.Length == 4) Log("  ✂ " + Lang.F("Recadrage automatique : {0}", wh[0] + "×" + wh[1]), Theme.Muted); }
             }
-            bool copyMode = false;
+            bool safe = false;
             while (true)
             {
                 if (cancelAll || IsDisposed) return;
                 string output; double expected; string skipNote;
-                string args = BuildArgs(job, false, copyMode, out output, out expected, out skipNote);
+                string args = BuildArgs(job, false, safe, out output, out expected, out skipNote);
                 if (args == null)
                 {
                     if (skipNote == "IGNORE") { job.Status = "Ignoré (existe)"; stSkip++; Log(Lang.T("Ignoré (déjà existant) : ") + Path.GetFileName(output), Theme.Warn); }
@@ -178,7 +178,7 @@ namespace CybeVo
                 job.Output = output; job.Expected = expected; job.Status = "En cours"; job.Progress = 0; job.Speed = 0;
                 RefreshItem(job);
                 if (job.Item.ListView != null) lv.EnsureVisible(job.Item.Index);
-                Log("▶ " + Path.GetFileName(job.Input) + "  →  " + output + (job.Smart ? "   ⚡ " + Lang.T("copie intelligente") : "") + ((job.Risky && !copyMode) ? "   ⚙ " + Lang.T("accélération matérielle") : ""), Theme.Text);
+                Log("▶ " + Path.GetFileName(job.Input) + "  →  " + output + (job.Smart ? "   ⚡ " + Lang.T("copie intelligente") : "") + ((job.Risky && !safe) ? "   ⚙ " + Lang.T("accélération matérielle") : ""), Theme.Text);
                 UpdateTotals();
                 var jsw = Stopwatch.StartNew();
                 bool lowPrio = cbPriority.SelectedIndex == 1;
@@ -227,10 +227,10 @@ namespace CybeVo
                     TryDelete(output);
                     // Un échec peut venir du renfort matériel : on retente en mode compatible.
                     reserved.Remove(output);
-                    if (job.Risky && !copyMode)
+                    if (job.Risky && !safe)
                     {
                         Log("  ⚠ " + Lang.T("Échec avec l'accélération matérielle : nouvel essai en mode compatible…"), Theme.Warn);
-                        copyMode = true;
+                        safe = true;
                         continue;
                     }
                     job.Status = "Erreur"; stFail++;

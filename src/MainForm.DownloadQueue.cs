@@ -48,20 +48,20 @@ namespace CybeVo
     {
       Dictionary<string, object> info = null, pl = null;
       object[] forms = null;
-      string thumb = null, obThumb = null, err = null;
+      string thumb = null, lastThumb = null, err = null;
       foreach (string l in lines)
       {
         if (l.StartsWith("VFA|")) info = JObj(l.Substring(4));
         else if (l.StartsWith("VFAF|")) forms = JArr(l.Substring(5).Trim());
         else if (l.StartsWith("VFPL|")) pl = JObj(l.Substring(5));
         else if (l.StartsWith("VFPT|")) thumb = l.Substring(5).Trim();
-        else if (l.StartsWith("VFAT|")) obThumb = l.Substring(5).Trim();
+        else if (l.StartsWith("VFAT|")) lastThumb = l.Substring(5).Trim();
         else if (err == null && l.StartsWith("ERROR: ")) err = l.Substring(7);
       }
 
       if (pl != null)
       {
-        SetThumb(thumb, (thumb ?? "").Replace("maxresdefault", "hqdefault"), JS(info, "thumbnail"), obThumb);
+        SetThumb(thumb, (thumb ?? "").Replace("maxresdefault", "hqdefault"), JS(info, "thumbnail"), lastThumb);
         string raw = JS(pl, "title");
         bool album = raw.StartsWith("Album - ");
         prevTitle = album ? raw.Substring(8) : raw;
@@ -88,7 +88,7 @@ namespace CybeVo
       // le fichier d'infos capturé sert à l'extraction sans relancer yt-dlp
       if (File.Exists(json)) { anaJson = json; anaTime = DateTime.Now; }
 
-      SetThumb(JS(info, "thumbnail"), obThumb);
+      SetThumb(JS(info, "thumbnail"), lastThumb);
       prevTitle = JS(info, "title");
       prevChannel = JS(info, "channel") != "" ? JS(info, "channel") : JS(info, "uploader");
       double dur = JD(info, "duration");

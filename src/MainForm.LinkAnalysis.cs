@@ -46,7 +46,7 @@ async Task<bool> EnsureToolsCore(bool forceUpdate = false)
                     SetDlStatus(Lang.T("Recherche de mise à jour de yt-dlp..."), "", Theme.Text);
                     // A null latest version means the lookup failed, and then nothing is
                     // reinstalled.
-                    if(File.Exists(YtDlpDirExe)) { string exe=YtDlpDirExe; string prev=await Task.Run(()=>LatestYtDlpVersion()); string cur=(await Task.Run(()=>out_(exe))??"").Trim(); DlLog("   yt-dlp "+cur+(prev!=null?" → "+prev:""),Theme.Muted); if(prev!=null&&prev!=cur) await InstallYtDlpDir(false); } else await RunTool(YtDlp, "-U");
+                    if(File.Exists(YtDlpDirExe)) { string exe=YtDlpDirExe; string latest=await Task.Run(()=>LatestYtDlpVersion()); string cur=(await Task.Run(()=>ToolVersion(exe))??"").Trim(); DlLog("   yt-dlp "+cur+(latest!=null?" → "+latest:""),Theme.Muted); if(latest!=null&&latest!=cur) await InstallYtDlpDir(false); } else await RunTool(YtDlp, "-U");
                     SetDlStatus(Lang.T("Recherche de mise à jour de Deno..."), "", Theme.Text);
                     await RunTool(Deno, "upgrade");
                     // The stamp is written even if an update failed, so a failed update is only
@@ -108,7 +108,7 @@ async void StartAnalysis(string url)
 async void SetThumb(params string[] urls)
         {
             prevImg = null; prevCard.Invalidate();
-            string lf=anaUrl;
+            string forUrl=anaUrl;
             foreach (string u in urls ?? new string[0]) {
                 if(string.IsNullOrEmpty(u)||u=="NA") continue;
                 // Image.FromStream cannot decode WebP, so WebP thumbnail addresses are rewritten
@@ -117,7 +117,7 @@ async void SetThumb(params string[] urls)
                 Image img = await LoadImage(u2);
                 // The image was loaded for a preview that has since been replaced, so it is
                 // discarded.
-                if(lf!=anaUrl) return;                  // aperçu changé : on abandonne
+                if(forUrl!=anaUrl) return;                  // aperçu changé : on abandonne
                 if(img!=null) { prevImg = img; prevCard.Invalidate(); break; }
             }
         }

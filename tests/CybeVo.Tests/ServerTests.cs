@@ -289,7 +289,7 @@ namespace CybeVo.Tests
                 File.SetLastWriteTime(stamp, DateTime.Now.AddDays(-8));
                 Stub("ytdlp_tag=" + tag);
                 string version = ((string)H.Call(typeof(MainForm), "LatestYtDlpVersion"));
-                Assert.Equal(tag != "" ? tag : ((string)H.Call(typeof(MainForm), "out_", "yt-dlp")).Trim(), version);
+                Assert.Equal(tag != "" ? tag : ((string)H.Call(typeof(MainForm), "ToolVersion", "yt-dlp")).Trim(), version);
                 if (weeklyStamp) H.Call(f, "EnsureTools", false);
                 else H.Call(f, "DlToolsAsync");
                 Assert.True(H.Pump(() => (DateTime.Now - File.GetLastWriteTime(stamp)).TotalMinutes < 1 && G<FlatBtn>(f, "btnDlTools").Enabled, 120000));
