@@ -27,7 +27,7 @@ namespace CybeVo
             bool hasProbe = job.Info != null;
             // Warnings collected here are written to the log at the end, and only when this is not
             // a preview.
-            var advice = new System.Collections.Generic.List<string>();
+            var advice = new List<string>();
             string vc = VCodecKeys[cbVCodec.SelectedIndex];
             if (vc == "auto") { vc = ct.DefV; }
             string ac = ACodecKeys[cbACodec.SelectedIndex];
@@ -160,7 +160,7 @@ namespace CybeVo
                 ss = a > 0.01 ? a : (double?)null;
                 // When the range ends on the last chapter, no end time is set, so the output runs
                 // to the end of the file.
-                to = ce < n ? (double?)mi.Chapters[ce - 1][1] : (double?)null;
+                to = ce < n ? mi.Chapters[ce - 1][1] : (double?)null;
             }
             else if ((ca > 0 || cb > 0) && hasProbe)
             {
@@ -293,10 +293,10 @@ namespace CybeVo
             }
             // pistes audio par langue
             var aLangs = ParseLangs(txtALang.Text);
-            System.Collections.Generic.List<int> aTracks = null;
+            List<int> aTracks = null;
             if (aLangs.Count > 0 && mi.ALangs.Count > 0)
             {
-                aTracks = new System.Collections.Generic.List<int>();
+                aTracks = new List<int>();
                 for (int i = 0; i < mi.ALangs.Count; i++)
                 {
                     if (aLangs.Contains(mi.ALangs[i]))
@@ -314,7 +314,7 @@ namespace CybeVo
             }
             else if (!chkAllAudio.Checked)
             {
-                aTracks = new System.Collections.Generic.List<int> { 0 };
+                aTracks = new List<int> { 0 };
             }
             // seconde piste : l'audio d'origine recopiée
             bool dualAudio = chkADual.Checked && !ct.Audio && !isGif && ac != "none" && ac != "copy" && mi.HasAudio && aTracks != null && aTracks.Count == 1;
@@ -334,10 +334,10 @@ namespace CybeVo
             bool subBox = ct.Ext == "mkv" || ct.Ext == "mp4" || ct.Ext == "mov";
             bool keepSubs = cbSubs.SelectedIndex == 1 && !ct.Audio && !isGif && subBox;
             var sLangs = ParseLangs(txtSLang.Text);
-            System.Collections.Generic.List<int> sTracks = null;
+            List<int> sTracks = null;
             if (keepSubs && hasProbe)
             {
-                sTracks = new System.Collections.Generic.List<int>();
+                sTracks = new List<int>();
                 for (int i = 0; i < mi.SCodecs.Count; i++)
                 {
                     // Image-based subtitles can be copied only into MKV, so they are left out for
@@ -483,7 +483,7 @@ namespace CybeVo
             AddTag(args, "artist", txtMetaArtist.Text, baseName);
             AddTag(args, "date", txtMetaYear.Text, baseName);
             AddTag(args, "comment", txtMetaComment.Text, baseName);
-            var vf = new System.Collections.Generic.List<string>();
+            var vf = new List<string>();
             string colorArgs = null;
             if (!ct.Audio && vc != "copy")
             {
@@ -1087,7 +1087,7 @@ namespace CybeVo
                     {
                         args.Append("-ac" + audioSpec + " 8 ");
                     }
-                    var af = new System.Collections.Generic.List<string>();
+                    var af = new List<string>();
                     if (chkAlignAV.Checked)
                     {
                         af.Add("aresample=async=1:first_pts=0");

@@ -113,7 +113,7 @@ namespace CybeVo
 
             var queue = new Queue<Job>(todo);
             var active = new List<Task>();
-            while ((!cancelAll && queue.Count > 0 && active.Count < slots))
+            while (!cancelAll && queue.Count > 0 && active.Count < slots)
                 active.Add(ConvertOne(queue.Dequeue()));
             while (active.Count > 0)
             {

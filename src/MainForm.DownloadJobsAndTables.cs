@@ -88,7 +88,7 @@ namespace CybeVo {
                 double pc, tw = 0, bw = 0;
                 // The percent is parsed with the invariant culture so that "12.5" reads the same
                 // on a French system. If parsing fails, pc stays 0.
-                double.TryParse(p[2].Trim().TrimEnd('%'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pc);
+                double.TryParse(p[2].Trim().TrimEnd('%'), NumberStyles.Float, Inv, out pc);
                 // Capped at 1 so an overshooting report cannot push the weighted mean past 100%.
                 job.Parts[p[1]] = Math.Min(1, pc / 100.0);
                 foreach (KeyValuePair<string, double> kv in job.Parts) {

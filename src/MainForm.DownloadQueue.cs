@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -35,13 +36,13 @@ namespace CybeVo
     {
       object v;
       if (d == null || !d.TryGetValue(k, out v) || v == null) return "";
-      return Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+      return Convert.ToString(v, Inv);
     }
 
     static double JD(Dictionary<string, object> d, string k)
     {
       double n;
-      return double.TryParse(JS(d, k), System.Globalization.NumberStyles.Float, Inv, out n) ? n : 0;
+      return double.TryParse(JS(d, k), NumberStyles.Float, Inv, out n) ? n : 0;
     }
 
     void ShowPreview(List<string> lines, string json)
@@ -99,10 +100,10 @@ namespace CybeVo
       if (dur > 0) meta.Add(Lang.F("Durée {0}", FormatTime(dur)));
       string ud = JS(info, "upload_date");
       DateTime dt;
-      if (DateTime.TryParseExact(ud, "yyyyMMdd", Inv, System.Globalization.DateTimeStyles.None, out dt))
+      if (DateTime.TryParseExact(ud, "yyyyMMdd", Inv, DateTimeStyles.None, out dt))
       {
-        System.Globalization.CultureInfo loc;
-        try { loc = System.Globalization.CultureInfo.GetCultureInfo(Lang.Current); } catch { loc = Inv; }
+        CultureInfo loc;
+        try { loc = CultureInfo.GetCultureInfo(Lang.Current); } catch { loc = Inv; }
         meta.Add(Lang.F("Publiée le {0}", dt.ToString("d MMMM yyyy", loc)));
       }
       double views = JD(info, "view_count");
@@ -168,7 +169,7 @@ namespace CybeVo
       prevAudioSize = audEst;
       UpdateAudioSizes();
       if (dlActive.Count == 0) { SetDlStatus(Lang.T("Prêt : choisissez le format et la qualité, puis cliquez sur Télécharger."), "", Theme.Text); }
-      ((WrapFlow)pgQual.Panel).PerformLayout();
+      pgQual.Panel.PerformLayout();
       prevCard.Invalidate();
     }
 
@@ -197,7 +198,7 @@ namespace CybeVo
       }
       lblLossless.Text = Lang.T("Format sans perte : la qualité est toujours la meilleure possible.")
         + "  " + Lang.F("Taille ≈ {0} en FLAC, {1} en WAV.", FormatSize((long)(dur * 900 * 125)), FormatSize((long)(dur * 1411 * 125)));
-      ((WrapFlow)pgABr.Panel).PerformLayout();
+      pgABr.Panel.PerformLayout();
     }
 
     void QueueDownload()

@@ -114,7 +114,7 @@ namespace CybeVo
             // DoubleBuffered is protected on Panel, so it is set by reflection to stop the card
             // flickering while it repaints on every resize.
             prevCard.GetType().GetProperty("DoubleBuffered",
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(prevCard, true, null);
             prevCard.Paint += PaintPreview;
             // The layout depends on the whole card width, so any resize repaints all of it.

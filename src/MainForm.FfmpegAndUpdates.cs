@@ -392,10 +392,10 @@ namespace CybeVo
                 await Task.Run(() =>
                 {
                     if (Directory.Exists(work)) Directory.Delete(work, true);
-                    using (System.IO.Compression.ZipArchive z = System.IO.Compression.ZipFile.OpenRead(zip))
+                    using (ZipArchive z = ZipFile.OpenRead(zip))
                     {
-                        System.IO.Compression.ZipArchiveEntry entry = null;
-                        foreach (System.IO.Compression.ZipArchiveEntry en in z.Entries)
+                        ZipArchiveEntry entry = null;
+                        foreach (ZipArchiveEntry en in z.Entries)
                             if (string.Equals(en.Name, "CybeVo.exe", StringComparison.OrdinalIgnoreCase)) { entry = en; break; }
                         if (entry == null) throw new InvalidDataException();
                         Directory.CreateDirectory(work);

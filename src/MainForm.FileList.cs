@@ -307,9 +307,9 @@ namespace CybeVo
         }
 
         Job Selected() { return lv.SelectedItems.Count > 0 ? (lv.SelectedItems[0].Tag as Job) : null; }
-        System.Collections.Generic.List<Job> SelectedJobs()
+        List<Job> SelectedJobs()
         {
-            return lv.SelectedItems.Cast<System.Windows.Forms.ListViewItem>().Select(i => (Job)i.Tag).ToList();
+            return lv.SelectedItems.Cast<ListViewItem>().Select(i => (Job)i.Tag).ToList();
         }
 
         void RemoveSelected()
@@ -376,7 +376,7 @@ namespace CybeVo
                 Log(Lang.T("FFmpeg détecté : ") + ffmpeg, Theme.Ok);
                 DetectCapabilities();
                 // relance les analyses pour les fichiers ajoutés avant que FFmpeg ne soit prêt
-                foreach (Job j in jobs.Where(x => x.Info == null).ToList()) _ = Analyze(j).ContinueWith(_ => UI((Action)UpdateCount));
+                foreach (Job j in jobs.Where(x => x.Info == null).ToList()) _ = Analyze(j).ContinueWith(_ => UI(UpdateCount));
             }
         }
     }

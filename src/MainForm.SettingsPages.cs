@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO.Compression;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace CybeVo
@@ -17,8 +18,8 @@ namespace CybeVo
             // these controls, because control handlers can call this during construction.
             if (applyingMap || summary == null || cbContainer == null || cbOutMode == null) return;
             Container c = Containers[cbContainer.SelectedIndex];
-            var items = new List<System.Collections.Generic.KeyValuePair<string, string>>();
-            items.Add(new System.Collections.Generic.KeyValuePair<string, string>(Lang.T("Format"), "." + c.Ext + "  —  " + Lang.T(c.Label).Replace("Audio : ", "").Replace("Audio: ", "")));
+            var items = new List<KeyValuePair<string, string>>();
+            items.Add(new KeyValuePair<string, string>(Lang.T("Format"), "." + c.Ext + "  —  " + Lang.T(c.Label).Replace("Audio : ", "").Replace("Audio: ", "")));
 
             if (!c.Audio)
             {
@@ -44,7 +45,7 @@ namespace CybeVo
                 // Only the part of the translated resolution name before its first space is kept.
                 if (cbRes.SelectedIndex > 0) v += "  •  " + Lang.T(ResNames[cbRes.SelectedIndex]).Split(' ')[0];
                 if (cbFps.SelectedIndex > 0) v += "  •  " + Lang.F("{0} i/s", FpsNames[cbFps.SelectedIndex]);
-                items.Add(new System.Collections.Generic.KeyValuePair<string, string>(Lang.T("Vidéo"), v));
+                items.Add(new KeyValuePair<string, string>(Lang.T("Vidéo"), v));
             }
 
             // GIF output has no audio line, matching the sound-less GIF described on the format
@@ -60,7 +61,7 @@ namespace CybeVo
                 // 100 is the neutral volume, so only other values are listed.
                 if (tbVolume.Value != 100) a += "  •  " + Lang.F("volume {0} %", tbVolume.Value);
                 if (chkNorm.Checked) a += "  •  " + Lang.T("normalisé");
-                items.Add(new System.Collections.Generic.KeyValuePair<string, string>(Lang.T("Audio"), a));
+                items.Add(new KeyValuePair<string, string>(Lang.T("Audio"), a));
             }
 
             var ops = new List<string>();
@@ -88,11 +89,11 @@ namespace CybeVo
             if (txtWatermark.Text.Trim() != "") ops.Add(Lang.T("filigrane"));
             if (txtSubFile.Text.Trim() != "") ops.Add(Lang.T("sous-titres"));
             // With no edits, the line shows "aucune" instead of an empty list.
-            items.Add(new System.Collections.Generic.KeyValuePair<string, string>(Lang.T("Édition"), ops.Count == 0 ? Lang.T("aucune") : string.Join(", ", ops)));
+            items.Add(new KeyValuePair<string, string>(Lang.T("Édition"), ops.Count == 0 ? Lang.T("aucune") : string.Join(", ", ops)));
 
             // Output mode 0 writes next to each source file. Otherwise the folder text is shown as
             // typed.
-            items.Add(new System.Collections.Generic.KeyValuePair<string, string>(Lang.T("Destination"), cbOutMode.SelectedIndex == 0 ? Lang.T("même dossier que l'original") : txtOutDir.Text));
+            items.Add(new KeyValuePair<string, string>(Lang.T("Destination"), cbOutMode.SelectedIndex == 0 ? Lang.T("même dossier que l'original") : txtOutDir.Text));
             summary.SetLines(items);
         }
 
@@ -178,7 +179,7 @@ namespace CybeVo
             var c = new DarkCombo { Name = name };
             // Items are translated before being added, so the visible text is the translated
             // label. Code reading the selection should rely on the index.
-            c.Items.AddRange(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(items, Lang.T)));
+            c.Items.AddRange(items.Select(Lang.T).ToArray());
             c.SelectedIndex = sel;
             // While the list is closed, the wheel event is marked handled so scrolling the page
             // does not change the selection. Once the list is dropped down, the wheel works
@@ -240,7 +241,7 @@ namespace CybeVo
             var t = NewPage();
             Section(t, "Profil prédéfini");
             // Liste déroulante volontairement masquée (doublon avec les vignettes) : la logique subsiste.
-            cbPreset = Combo("cbPreset", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(presets, p => p.Name)), 0);
+            cbPreset = Combo("cbPreset", presets.Select(p => p.Name).ToArray(), 0);
             cbPreset.Visible = false;
             Full(t, cbPreset);
             var grid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Theme.Panel, Margin = new Padding(0, 2, 0, 4) };
@@ -306,7 +307,7 @@ namespace CybeVo
             Full(t, Hint("Enregistrez tous vos réglages actuels sous un nom pour les retrouver en un clic, ou partagez-les dans un fichier .vfprofile."));
 
             Section(t, "Format de sortie");
-            cbContainer = Combo("cbContainer", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Containers, c => c.Label)), 0);
+            cbContainer = Combo("cbContainer", Containers.Select(c => c.Label).ToArray(), 0);
             Full(t, cbContainer);
             var info = Hint("");
             Full(t, info);

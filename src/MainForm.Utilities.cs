@@ -182,7 +182,7 @@ namespace CybeVo
         // ---- exécution d'ffmpeg (lecture asynchrone des sorties) ----
         private Task<int> RunFfmpeg(Job job, string args, bool lowPriority)
         {
-            return Task.Run(new Func<int>(delegate {
+            return Task.Run(() => {
             ProcessStartInfo psi = new ProcessStartInfo(ffmpeg, args);
             psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
             psi.StandardOutputEncoding = Encoding.UTF8; psi.StandardErrorEncoding = Encoding.UTF8;
@@ -197,7 +197,7 @@ namespace CybeVo
                 // Both keys carry microseconds. Zero values are ignored so progress never jumps
                 // back to the start.
                 if ((key == "out_time_us" || key == "out_time_ms") && long.TryParse(val, out us) && us > 0) { outTime = us / 1000000.0; }
-                else if (key == "speed") { double sp; if (double.TryParse(val.TrimEnd('x'), System.Globalization.NumberStyles.Float, Inv, out sp)) speed = sp; }
+                else if (key == "speed") { double sp; if (double.TryParse(val.TrimEnd('x'), NumberStyles.Float, Inv, out sp)) speed = sp; }
                 else if (key == "progress")
                 {
                     // Progress reaches the UI at most every 250 ms, but the final "end" block
@@ -232,7 +232,7 @@ namespace CybeVo
             lock (procs) procs.Remove(proc);
             proc.Dispose();
             return code;
-            }));
+            });
         }
 
         private void OnProgress(Job job, double t, double speed)
@@ -316,7 +316,7 @@ namespace CybeVo
 
         private void ShowText(string title, string text)
         {
-            Form f = new Form { AutoScaleDimensions = new SizeF(96f, 96f), AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi, Font = Font, Text = title, Size = new Size(820, 560), StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Bg, Icon = Icon, ShowInTaskbar = false };
+            Form f = new Form { AutoScaleDimensions = new SizeF(96f, 96f), AutoScaleMode = AutoScaleMode.Dpi, Font = Font, Text = title, Size = new Size(820, 560), StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Bg, Icon = Icon, ShowInTaskbar = false };
             f.HandleCreated += delegate { Native.DarkTitle(f); Native.ThemeTree(f); };
             TextBox tb = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = true, Dock = DockStyle.Fill, Text = text, BackColor = Color.FromArgb(16, 16, 26), ForeColor = Theme.Text, Font = new Font("Consolas", 10), BorderStyle = BorderStyle.None };
             FlowLayoutPanel bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, BackColor = Theme.Panel, Padding = new Padding(8) };
@@ -329,7 +329,7 @@ namespace CybeVo
 
         private void ShowAbout()
         {
-            Form a = new Form { AutoScaleDimensions = new SizeF(96f, 96f), AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi, Font = Font, Text = Lang.T("À propos de VidéoStudio Flux"), Size = new Size(460, 380), StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Panel, ForeColor = Theme.Text, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Icon = Icon, ShowInTaskbar = false };
+            Form a = new Form { AutoScaleDimensions = new SizeF(96f, 96f), AutoScaleMode = AutoScaleMode.Dpi, Font = Font, Text = Lang.T("À propos de VidéoStudio Flux"), Size = new Size(460, 380), StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Panel, ForeColor = Theme.Text, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Icon = Icon, ShowInTaskbar = false };
             a.HandleCreated += delegate { Native.DarkTitle(a); };
             PictureBox pb = new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(110, 110), Location = new Point(165, 18) };
             Label lab = new Label { Text = "VidéoStudio Flux " + CurrentVersion.ToString(3) + "\n\n" + Lang.T("Convertisseur vidéo et audio") + "\nMP4 · MKV · MOV · AVI · WEBM · GIF · MP3 · FLAC…\n\n" + Lang.T("Moteur : FFmpeg (ffmpeg.org, licence LGPL/GPL)") + "\n" + (ffmpeg ?? Lang.T("FFmpeg non installé")), TextAlign = ContentAlignment.TopCenter, Location = new Point(10, 140), Size = new Size(425, 150), ForeColor = Theme.Text };
