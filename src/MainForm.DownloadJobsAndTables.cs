@@ -84,7 +84,7 @@ namespace CybeVo {
                 // Item progress is a size-weighted mean over its formats. Example: weights
                 // video=300 and audio=100, video done (1.0) and audio at 0.5, gives tw=400 and
                 // bw=350, so raw=0.875. If only video has started, at 0.5, the audio weight still
-                // counts in tw (line 85): 150/400 = 0.375.
+                // counts in tw: 150/400 = 0.375.
                 double pc, tw = 0, bw = 0;
                 // The percent is parsed with the invariant culture so that "12.5" reads the same
                 // on a French system. If parsing fails, pc stays 0.
@@ -112,7 +112,7 @@ namespace CybeVo {
                 dlBar.Value = dlActive.Count > 0 ? dlActive.Average(j2 => j2.Card.Progress) : itemP;
 
                 string spd = p[6].Trim(), eta = p[7].Trim();
-                // The detail text shows the raw per-entry percent, while the header at line 101
+                // The detail text shows the raw per-entry percent, while the status header below
                 // shows the playlist-wide itemP.
                 string detail = (int)(raw * 100) + " %" +
                                 (spd != "NA" && spd != "" && !spd.StartsWith("Unknown") ? "  •  " + spd.Replace("MiB/s", " Mo/s").Replace("KiB/s", " Ko/s") : "") +

@@ -111,7 +111,7 @@ namespace CybeVo
       prevMeta = string.Join("   ·   ", meta);
 
       // les formats : vidéo et audio seul
-      List<double[]> vids = new List<double[]>();   // lado menor, lado mayor, w, h, estimación
+      List<double[]> vids = new List<double[]>();   // petit côté, grand côté, l, h, taille estimée
       List<Dictionary<string, object>> auds = new List<Dictionary<string, object>>();
       Func<Dictionary<string, object>, double> est = f =>
         JD(f, "filesize") > 0 ? JD(f, "filesize") :
@@ -220,7 +220,7 @@ namespace CybeVo
       job.Url = url; job.Audio = (string)pgType.Value == "audio"; job.List = chkDlList.Checked;
       job.Dir = dir; job.Convert = chkDlConvert.Checked; job.AutoConvert = chkDlConvert.Checked && chkDlAutoConv.Checked;
       job.Title = prevTitle != "" && url == anaUrl && !prevBusy ? prevTitle : url;
-      // analisado há pouco: aproveita o mesmo ficheiro de informações da análise (2h)
+      // analysé il y a peu : reprend le fichier d'infos de l'analyse (2 h)
       if (anaJson != null && url == anaUrl && !job.List && (DateTime.Now - anaTime).TotalHours < 2 && File.Exists(anaJson))
         job.Json = anaJson;
       job.Args = BuildDlArgs(job, cutFrom, cutTo);
@@ -267,7 +267,7 @@ namespace CybeVo
       if (job.Audio) {
         string af = (string)pgAFmt.Value, br = (string)pgABr.Value;
         a.Add("-f"); a.Add(Q("ba/b")); a.Add("-x"); a.Add("--audio-format"); a.Add(af); a.Add("--audio-quality"); a.Add(br);
-        // los albumes de YouTube Music llegan como "Album - Titulo" con artista tipo X - Topic
+        // les albums de YouTube Music arrivent en "Album - Titre", avec un artiste du type X - Topic
         a.Add("--replace-in-metadata"); a.Add("playlist_title"); a.Add(Q("^Album - ")); a.Add(Q(""));
         a.Add("--replace-in-metadata"); a.Add("uploader"); a.Add(Q(" - Topic$")); a.Add(Q(""));
         a.Add("--parse-metadata"); a.Add(Q("%(album,playlist_title|)s:%(meta_album)s"));
@@ -277,7 +277,7 @@ namespace CybeVo
         if (job.List) { a.Add("--parse-metadata"); a.Add(Q("%(playlist_index)s:%(meta_track)s")); }
         if (af != "wav") {
           a.Add("--embed-thumbnail"); a.Add("--convert-thumbnails"); a.Add("jpg");
-          // la miniatura se recorta en cuadrado, centrada, y se pasa a MJPEG antes de incrustarla
+          // la miniature est recadrée en carré, centrée, et passée en MJPEG avant d'être incrustée
           a.Add("--ppa"); a.Add(Q("ThumbnailsConvertor+FFmpeg_o:-c:v mjpeg -vf crop=\\\"'if(gt(ih,iw),iw,ih)':'if(gt(iw,ih),ih,iw)'\\\""));
         }
       } else {
@@ -317,7 +317,7 @@ namespace CybeVo
       return err;
     }
 
-    // "12:30" / "1:02:45" / "90" -> segundos (-2 si formato inválido)
+    // "12:30" / "1:02:45" / "90" -> secondes (-2 si le format est invalide)
     static int ClockSeconds(string s)
     {
       s = (s ?? "").Trim().Replace('.', ':').Replace(',', ':').Replace('h', ':').Replace('H', ':');

@@ -105,7 +105,7 @@ namespace CybeVo.Tests
         }
 
 
-        // ---------- Issue 4: tools, FFmpeg and program updates ----------
+        // ---------- Tools, FFmpeg and program updates ----------
 
         [Theory]
         [InlineData("same")]
@@ -299,7 +299,7 @@ namespace CybeVo.Tests
             });
         }
 
-        // ---------- Issue 5: the Download mode against the stand-in site ----------
+        // ---------- The Download mode against the stand-in site ----------
 
         [Theory]
         [InlineData("video.html", "Mire de test (1)", "", false)]
